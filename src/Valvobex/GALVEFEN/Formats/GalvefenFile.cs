@@ -179,8 +179,8 @@ namespace Valvobex.GALVEFEN.Formats
 			if (access == FileAccess.Write)
 			{
 				// FileMode.Create truncates any existing file, so opening for Write always starts
-				// an empty container.
-				mStream = new FileStream(fname, FileMode.Create, FileAccess.Write);
+				// an empty container. It is opened for reading too, since the scan and AddBlock read it.
+				mStream = new FileStream(fname, FileMode.Create, FileAccess.ReadWrite);
 
 				// The file header must exist before scanning, or the scan rejects the new file.
 				WriteBlockHeader(mStream, FileBlockHeader);

@@ -25,6 +25,11 @@ public partial class CRecomposer : IDisposable
 
 		public readonly CNUCCalibrationParam Calibration;
 
+		public sRecInfo()
+		{
+			Calibration = new CNUCCalibrationParam();
+		}
+
 		public void Release()
 		{
 		}

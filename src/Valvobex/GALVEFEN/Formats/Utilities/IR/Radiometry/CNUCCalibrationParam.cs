@@ -11,6 +11,11 @@ public class CNUCCalibrationParam : IDisposable
 {
 	protected unsafe CCnucFile._CNUC_CALIBRATION* m_pstructCalibParam;
 
+	public unsafe CNUCCalibrationParam()
+	{
+		m_pstructCalibParam = (CCnucFile._CNUC_CALIBRATION*)NativeHeap.New(52u);
+	}
+
 	/// <summary>
 	/// The size passed here must match the size used when the record was allocated.
 	/// </summary>

@@ -930,7 +930,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 if(this.CalPages[(int)page].CalPoints[(int)i].Enabled) {
                     tempVal = this.CalPages[(int)page].CalPoints[(int)i].Measurement;
                     reverseTemperatureArray[pointIndex] = tempVal;
-                    reverseRadianceArray[pointIndex] = Module1.EvaluatePolynomial(reverseTemperatureArray[pointIndex], fwdCoeffs, fwdOrder, 0, 1);
+                    reverseRadianceArray[pointIndex] = Module1.EvaluateCalibration(reverseTemperatureArray[pointIndex], fwdCoeffs, fwdOrder, 0, 1);
                     pointIndex += 1;
                 }
             }

@@ -239,21 +239,6 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     }
                 }
 
-                // The map is written a second time after the first copy.
-                int k = 0;
-                int loopTo2 = (BadPixelMap.Length - 1);
-                if (k <= loopTo2)
-                {
-                    while (true)
-                    {
-                        badPixelWriter.Write(BadPixelMap[k]);
-                        if (k == loopTo2)
-                            break;
-                        else
-                            k = checked(k + 1);
-                    }
-                }
-                    
                 badPixelStream.Position = 0;
             }
         }
@@ -388,9 +373,9 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     // bottom edges. The loop stops after topEnd passes 41, which is about 20
                     // rings.
                     int ringLength = 16;
-                    int topEnd = 5;
-                    int rightEnd = 10;
-                    int bottomEnd = 14;
+                    int topEnd = 4;
+                    int rightEnd = 8;
+                    int bottomEnd = 12;
                     int startRow = row - 2;
                     int startCol = col - 2;
                     int startBase = (row - 2) * width;

@@ -37,6 +37,68 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
         }
         #endregion
 
+        #region Constructor
+
+        /// <summary>
+        /// Sets up a converter for a calibration file and its NUC files, for images of a given size.
+        /// </summary>
+        /// <param name="cal">Calibration file object.</param>
+        /// <param name="norms">NUC file objects by preset, at most four.  Entries may be null.</param>
+        /// <param name="width">Width of the images in pixels.</param>
+        /// <param name="height">Height of the images in pixels.</param>
+        public UserConverter(CalFile cal, NormFile[] norms, uint width, uint height)
+        {
+            byte p;                             // Preset, which is also the calibration page.
+            int transformType;                  // Calibration transform type.
+            double[] coeffs;                    // Calibration coefficients.
+            CalRange range;                     // Counts and temperature range of a page.
+
+            Cal = cal;
+            Norms = new NormFile[4];
+            Array.Copy(norms, Norms, Math.Min(norms.Length, 4));
+            EmptyNorm = new NormFile();
+
+            //
+            // One abatement entry per calibration page, sorted by maximum temperature as Abate expects.
+            //
+
+            AbateCfg = new AbateEntry[Math.Min(Cal.PageCount, 4)];
+            for (p = 0; p < AbateCfg.Length; p++)
+            {
+                range = Cal.GetCalRange(p);
+                AbateCfg[p].tmax = range.MaxTemperature;
+                AbateCfg[p].counts = (ushort)range.MaxCounts;
+                AbateCfg[p].preset = p;
+            }
+            Array.Sort(AbateCfg, CompareAbateEntry);
+
+            //
+            // Scratch area per preset: background file data, and the reverse transform where it isn't linear.
+            //
+
+            Scratch = new ScratchEntry[4];
+            for (p = 0; p < Scratch.Length; p++)
+            {
+                Scratch[p].BgHard = new int[width * height];
+                Scratch[p].BgAsInt = new int[width * height];
+                Scratch[p].BgGain = 1.0;
+                if (!Cal.PageExists(p))
+                    continue;
+                if (Cal.GetBackgroundType(p) == BackgroundType.File)
+                {
+                    Scratch[p].BgFile = Cal.GetBackgroundFile(p, width, height);
+                    Module1.ToInt(Scratch[p].BgFile, Scratch[p].BgAsInt);
+                    Module1.MinMax(Scratch[p].BgFile, ref Scratch[p].BgMin, ref Scratch[p].BgMax);
+                    Scratch[p].BgSpan = (UInt16)(Scratch[p].BgMax - Scratch[p].BgMin);
+                    Scratch[p].BgEasy = Scratch[p].BgFile is UInt16[];
+                }
+                Cal.GetCoefficients(p, out transformType, out coeffs);
+                if (transformType != 1 && transformType != -1 && transformType != -2)
+                    Cal.GetReverseCoefficients(p, out Scratch[p].ReversePolyOrder, out Scratch[p].ReverseCoeffs);
+            }
+        }
+        #endregion
+
         #region Methods
 
         #region ApplyNUC
@@ -102,11 +164,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     r = bpm[i];					// Get index of replacement pixel.
                 else
                     r = i;
-                // A replacement index lower than the current one points to a pixel already written
-                // to dataOut's source position. It is copied from the raw input, not from the
-                // corrected output, so the neighbour's value arrives uncorrected.
                 if (r < i)
-                    ptr_dataOut[i] = ptr_data[r];	// Replicate modified pixel.
+                    ptr_dataOut[i] = ptr_dataOut[r];	// Replicate modified pixel.
                 else
                 {
                     if (gain != null)
@@ -145,7 +204,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         else dig = temp;
                         ptr_dataOut[i] = unchecked((UInt16)((UInt32)Math.Round(dig) & 0xffff));
                     }
-                    else if (i != r)
+                    else
                         ptr_dataOut[i] = ptr_data[r];
                 }
                 i++;
@@ -410,7 +469,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             // pixel corresponds to.
             //
 
-            for (i = 1; i < size; i++)
+            for (i = 0; i < size; i++)
             {
                 p = (byte)(data[i] >> 14);
                 float temp = (float)((Scratch[p].BgHard[i] - minima[p]) / Scratch[p].BgGain);
@@ -469,9 +528,9 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 //
 
                 UInt16[] refer = Scratch[p].BgFile as UInt16[];
-                // kr fills minimum and maximum from the image; both start at 0, so its behaviour
+                // CountsMinMax fills minimum and maximum from the image; both start at 0, so its behaviour
                 // on an empty image decides the result here.
-                Module1.kr(data, ref minimum, ref maximum);
+                Module1.CountsMinMax(data, ref minimum, ref maximum);
 
                 //
                 // Determine whether or not all of the counts will fit within the available data range.  If not, do hacked
@@ -541,16 +600,14 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             {
                 Scratch[p].BgOffset = -min;
                 Scratch[p].BgGain = 1.0;
-                // These loops start at 1, so pixel 0 is not rewritten, unlike the fast path which
-                // covers every pixel.
-                for (i = 1; i < dataSize; i++)
+                for (i = 0; i < dataSize; i++)
                     data[i] = unchecked((UInt16)(Scratch[p].BgHard[i] - min));
             }
             else
             {
                 Scratch[p].BgOffset = -min;
                 Scratch[p].BgGain = span / 16383.0;
-                for (i = 1; i < dataSize; i++)
+                for (i = 0; i < dataSize; i++)
                 {
                     data[i] = unchecked((UInt16)((Scratch[p].BgHard[i] - min) / Scratch[p].BgGain));
                 }
@@ -585,7 +642,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             temp = null;
             coeffs = null;
             k = 0;
-            // The transmission is inverted once here because jb takes its reciprocal. A
+            // The transmission is inverted once here because EvaluateCalibration takes its reciprocal. A
             // transmission of 0 gives infinity, not an exception.
             transmission = 1.0 / transmission;
             // The LUT is laid out as consecutive 16384-entry blocks, one per calibration page. lut
@@ -617,7 +674,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     // sees counts in their original scale.
                     for (j = 0; j < 16384; j++)
                     {
-                        result = (float)Module1.jc(Module1.jb(j * bgGain, coeffs, transformType, bgOffset, transmission), argu, temp, emissivity);
+                        result = (float)Module1.RadianceToTemperature(Module1.EvaluateCalibration(j * bgGain, coeffs, transformType, bgOffset, transmission), argu, temp, emissivity);
                         lut[j + k] = result;
                     }
                 }
@@ -690,7 +747,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 // the input table by the inverse of the object reflection path.
                 //
 
-                result = (float)Module1.jc(Module1.jb(i * bgGain, coeffs, transformType, bgOffset, transmission), argu, temp, emissivity);
+                result = (float)Module1.RadianceToTemperature(Module1.EvaluateCalibration(i * bgGain, coeffs, transformType, bgOffset, transmission), argu, temp, emissivity);
                 j = (uint)(i - offset);
                 lut[j] = result;
             }
@@ -746,10 +803,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 //
 
                 j = 0;
-                // The bound j <= active tries one slot past the last valid entry. That slot is a
-                // default entry with preset 0 and counts 0 when fewer than four are active. When
-                // all four are active, it indexes past the array.
-                while (j <= active)
+                while (j < active)
                 {
                     current = local[abateUsed[j].preset];
                     dig = Module1.ApplyNUC(i, data[abateUsed[j].preset], current.Gain,
@@ -760,10 +814,10 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         break;
                     j++;
                 }
-                // A fall-through clamps j to active, so the reported preset is that of the slot
-                // after the last valid entry, not necessarily the preset that produced dig.
-                if (j > active)
-                    j = active;
+                // A fall-through keeps the last entry tried, so the reported preset is the one that
+                // produced dig.
+                if (j == active)
+                    j = active - 1;
                 @out[i] = dig;
                 // presetMap is written unconditionally, so passing null throws despite the
                 // summary.
@@ -822,7 +876,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 //
 
                 j = 0;
-                while (j <= active)
+                while (j < active)
                 {
                     p = abateUsed[j].preset;
                     current = local[p];
@@ -832,8 +886,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         break;
                     j++;
                 }
-                if (j > active)
-                    j = active;
+                if (j == active)
+                    j = active - 1;
                 // The preset is packed into bits 14..15 above the 14-bit count. This is the layout
                 // that PrepareForLUT and the CreateLUT block order decode. dig must stay at or
                 // below 16383, or it spills into the preset bits.
@@ -880,10 +934,10 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             }
             Cal.GetCoefficients(preset, out transformType, out coeffs);
             Cal.GetLookup(preset, out argu, out temp);
-            // This mirrors CreateLUT: the transmission is inverted before jb. Keep these
+            // This mirrors CreateLUT: the transmission is inverted before EvaluateCalibration. Keep these
             // identical, or scale-bar values will disagree with the image.
             transmission = 1.0 / transmission;
-            return (Module1.jc(Module1.jb(bgGain * signal, coeffs, transformType, bgOffset, transmission), argu,
+            return (Module1.RadianceToTemperature(Module1.EvaluateCalibration(bgGain * signal, coeffs, transformType, bgOffset, transmission), argu,
                 temp, emissivity));
         }
 
@@ -930,9 +984,9 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             Cal.GetCoefficients(preset, out transformType, out coeffs);
             Cal.GetLookup(preset, out argu, out temp);
             transmission = 1.0 / transmission;
-            // jd inverts the output lookup back to a pre-table value. The branches below then
+            // TemperatureToRadiance inverts the output lookup back to a pre-table value. The branches below then
             // invert the calibration transform per transformType.
-            inLut = Module1.jd(output, argu, temp, emissivity);
+            inLut = Module1.TemperatureToRadiance(output, argu, temp, emissivity);
 
 
             //
@@ -971,7 +1025,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             {
                 // Other transform types need ReverseCoeffs precomputed for this preset; a null
                 // entry means the reverse transform is unknown.
-                signal = ((Module1.je(inLut, Scratch[preset].ReverseCoeffs) + bgOffset) / bgGain);
+                signal = ((Module1.EvaluatePolynomial(inLut, Scratch[preset].ReverseCoeffs) + bgOffset) / bgGain);
             }
             return (signal);
         }
