@@ -1877,7 +1877,7 @@ internal partial class Module1 {
 					{
 						// If the larger growth fails, a second attempt adds room for just a few
 						// entries before giving up.
-						System.IntPtr retrySize = new System.IntPtr((int)(*__pexit_list_size * 4 + 8));
+						System.IntPtr retrySize = new System.IntPtr((int)(*__pexit_list_size * 4 + 16));
 						System.IntPtr retryOldBlock = new System.IntPtr((void*)__ponexitbegin);
 						System.IntPtr retryBlock = System.Runtime.InteropServices.Marshal.ReAllocHGlobal(retryOldBlock, retrySize);
 						__ponexitend = (delegate*<void>*)((byte*)retryBlock.ToPointer() + nNumElements);

@@ -75,6 +75,16 @@ public class CalFileTests
 		AssertTwoPages(binary);
 		Assert.Equal(new[] { "True1000", "True2000", "False3000" },
 			binary.Save().Descendants("calPoint").Select(p => (string)p.Attribute("enabled") + (string)p.Attribute("measurement")));
+
+		// A page with an empty lookup table loads as empty arrays and saves again.
+		stream = new MemoryStream();
+		CalXml.Load(CalXml.File("", CalXml.Page(1, "0,1", lookup: ""))).Save(stream, CalFileFormat.Binary);
+		stream.Position = 0;
+		binary = new CalFile(stream);
+		binary.GetLookup(0, out double[] radiance, out double[] temperature);
+		Assert.Empty(radiance);
+		Assert.Empty(temperature);
+		binary.Save(new MemoryStream(), CalFileFormat.Binary);
 	}
 
 	private static double Polynomial(double[] coeffs, double x) => coeffs.Select((c, i) => c * Math.Pow(x, i)).Sum();

@@ -42,12 +42,15 @@ public class UserConverterTests
 		ushort[] output = new ushort[4];
 		GCHandle input = GCHandle.Alloc(raw, GCHandleType.Pinned);
 		GCHandle result = GCHandle.Alloc(output, GCHandleType.Pinned);
-		converter.ApplyNUC(0, input.AddrOfPinnedObject(), result.AddrOfPinnedObject(), 4);
+		// The length is in bytes.
+		converter.ApplyNUC(0, input.AddrOfPinnedObject(), result.AddrOfPinnedObject(), 6);
+		Assert.Equal(new ushort[] { 100, 410, 410, 0 }, output);
+		converter.ApplyNUC(0, input.AddrOfPinnedObject(), result.AddrOfPinnedObject(), 8);
 		Assert.Equal(new ushort[] { 100, 410, 410, 405 }, output);
 
 		// Without gain or offset, good pixels are copied too.
 		Array.Fill(output, ushort.MaxValue);
-		UserConverter.ApplyNUC(input.AddrOfPinnedObject(), result.AddrOfPinnedObject(), 4, null, null, Nuc().BadPixelMap);
+		UserConverter.ApplyNUC(input.AddrOfPinnedObject(), result.AddrOfPinnedObject(), 8, null, null, Nuc().BadPixelMap);
 		Assert.Equal(new ushort[] { 100, 200, 200, 400 }, output);
 		input.Free();
 		result.Free();
@@ -170,6 +173,10 @@ public class UserConverterTests
 		// The last pixel is above every ceiling and keeps the last preset tried.
 		Assert.Equal(new ushort[] { 500, 1800, 9000 }, output);
 		Assert.Equal(new byte[] { 1, 3, 2 }, presets);
+		// The preset map may be null.
+		Array.Clear(output);
+		converter.Abate(data, output, null);
+		Assert.Equal(new ushort[] { 500, 1800, 9000 }, output);
 
 		converter.Abate(data, output);
 		Assert.Equal(new ushort[] { 500 | 1 << 14, 1800 | 3 << 14, 9000 | 2 << 14 }, output);

@@ -196,8 +196,16 @@ namespace Valvobex.GALVEFEN.Formats
 			// was never assigned.
 			mOwnStream = true;
 
-			//	Scan file to get all blocks first time.
+			//	Scan file to get all blocks first time; a file that isn't a container is closed again.
+			try
+			{
 				ScanGalvefenFile(mStream, out mBlocks, ref mFixLastBlockSize);
+			}
+			catch
+			{
+				Close();
+				throw;
+			}
 		}
 
 

@@ -325,12 +325,11 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         // entries need n*16 bytes. The product is formed in ulong so a huge count
                         // cannot wrap before the check.
                         EnsureAvailable(stream, (ulong)numLookupValues * 16);
+                        // n - 1 + 1 is computed in uint. For n = 0 it wraps to uint.MaxValue
+                        // and back to 0, so the arrays are empty, as SaveBinary and GetLookup need.
+                        newCalPage.Radiance = new double[numLookupValues - 1 + 1];
+                        newCalPage.Temperature = new double[numLookupValues - 1 + 1];
                         if(numLookupValues != 0) {
-                            // n - 1 + 1 is computed in uint. For n = 0 it wraps to uint.MaxValue
-                            // and back to 0, so the array is empty. Here n is already known to be
-                            // nonzero.
-                            newCalPage.Radiance = new double[numLookupValues - 1 + 1];
-                            newCalPage.Temperature = new double[numLookupValues - 1 + 1];
                             uint j;
                             if(numLookupValues > 0) {
                                 for(j = 0; j < numLookupValues; j++) {

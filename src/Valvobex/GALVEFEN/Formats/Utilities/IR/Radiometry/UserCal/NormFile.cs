@@ -258,8 +258,14 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
         public void Save(string fname)
         {
             Stream stream = new FileStream(fname, FileMode.Create);
-            Save(stream);
-            stream.Close();
+            try
+            {
+                Save(stream);
+            }
+            finally
+            {
+                stream.Close();
+            }
         }
 
         /// <summary>

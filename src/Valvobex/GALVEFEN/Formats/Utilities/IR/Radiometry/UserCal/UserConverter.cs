@@ -149,14 +149,14 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                    uint[] bpm)
         {
             // Both buffers are read and written as 16-bit words, so the loop counter indexes
-            // pixels, not bytes, even though lengthInOut is documented as a byte length. Bounds on
-            // both buffers are not checked, so they must hold at least lengthInOut words.
+            // pixels and runs to lengthInOut / 2. Bounds on both buffers are not checked, so they
+            // must hold at least lengthInOut bytes.
             UInt16* ptr_data = (UInt16*)data.ToPointer();
             UInt16* ptr_dataOut = (UInt16*)dataOut.ToPointer();
-            UInt32 i = 0;						// Counts total bytes processed.
+            UInt32 i = 0;						// Counts total pixels processed.
             UInt32 r;
 
-            while (i < lengthInOut)
+            while (i < lengthInOut / 2)
             {
                 // A bad pixel map shorter than the image leaves the tail uncorrected for bad
                 // pixels; those pixels map to themselves.
@@ -300,7 +300,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
         /// <param name="preset">Preset indicating which stored non-uniformity correction to use.</param>
         /// <param name="dataIn">A source image data array, pointing to raw binary data.</param>
         /// <param name="dataOut">A destination image data array, pointing to a pre-allocated buffer for results.</param>
-        /// <param name="lengthInOut">Length of the data buffers.</param>
+        /// <param name="lengthInOut">Length of the data buffers in bytes.</param>
         public void ApplyNUC(byte preset, IntPtr dataIn, IntPtr dataOut, int lengthInOut)
         {
             // A preset past the end of Norms, an absent NUC file, or one without tables leaves the
@@ -819,9 +819,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 if (j == active)
                     j = active - 1;
                 @out[i] = dig;
-                // presetMap is written unconditionally, so passing null throws despite the
-                // summary.
-                presetMap[i] = abateUsed[j].preset;
+                if (presetMap != null)
+                    presetMap[i] = abateUsed[j].preset;
             }
         }
 
