@@ -174,11 +174,11 @@ internal partial class Module1 {
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void CalibrationSetText1(CCalibration* calibration, ATL.bh* text);
+	internal static extern unsafe void CalibrationSetText1(CCalibration* calibration, ATL.CStringW* text);
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe void CalibrationSetText2(CCalibration* calibration, ATL.bh* text);
+	internal static extern unsafe void CalibrationSetText2(CCalibration* calibration, ATL.CStringW* text);
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
@@ -210,7 +210,7 @@ internal partial class Module1 {
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe CCalibration* ConstructCalibration(CCalibration* calibration, ATL.bh* text, int flag);
+	internal static extern unsafe CCalibration* ConstructCalibration(CCalibration* calibration, ATL.CStringW* text, int flag);
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
@@ -226,11 +226,11 @@ internal partial class Module1 {
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.bh* CalibrationGetText1(CCalibration* calibration, ATL.bh* result);
+	internal static extern unsafe ATL.CStringW* CalibrationGetText1(CCalibration* calibration, ATL.CStringW* result);
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	internal static extern unsafe ATL.bh* CalibrationGetText2(CCalibration* calibration, ATL.bh* result);
+	internal static extern unsafe ATL.CStringW* CalibrationGetText2(CCalibration* calibration, ATL.CStringW* result);
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
@@ -981,23 +981,23 @@ internal partial class Module1 {
 		return result;
 	}
 
-	internal static unsafe void DestroyString(ATL.bh* str)
+	internal static unsafe void DestroyString(ATL.CStringW* str)
 	{
-		ji((ATL.bi*)str);
+		ReleaseStringData((ATL.CSimpleStringT*)str);
 	}
 
 	internal static void ThrowOutOfMemory()
 	{
-		// Raises E_OUTOFMEMORY through hc.
-		hc(-2147024882);
+		// Raises E_OUTOFMEMORY through AtlThrow.
+		AtlThrow(-2147024882);
 	}
 
-	internal static unsafe char* GetBuffer(ATL.bi* str, int nLength)
+	internal static unsafe char* GetBuffer(ATL.CSimpleStringT* str, int nLength)
 	{
-		// A negative length raises E_INVALIDARG through hc before the header is touched.
+		// A negative length raises E_INVALIDARG through AtlThrow before the header is touched.
 		if (nLength < 0)
 		{
-			hc(-2147024809);
+			AtlThrow(-2147024809);
 		}
 		// The string data header sits 16 bytes before the character pointer. Per the ATL
 		// CStringData layout, +4 is the data length, +8 the allocated length and +12 the reference
@@ -1014,10 +1014,10 @@ internal partial class Module1 {
 
 	/// <summary>
 	/// Makes the string buffer writable for at least nLength characters, and for no fewer than the
-	/// current length so no text is lost. A shared buffer is copied via jr. An unshared buffer that
-	/// is too small is grown via jq.
+	/// current length so no text is lost. A shared buffer is copied via Fork. An unshared buffer that
+	/// is too small is grown via Reallocate.
 	/// </summary>
-	internal static unsafe void PrepareWrite(ATL.bi* str, int nLength)
+	internal static unsafe void PrepareWrite(ATL.CSimpleStringT* str, int nLength)
 	{
 		int allocLength;
 		ATL.CStringData* stringData = (ATL.CStringData*)((byte*)*(char**)str - 16);
@@ -1034,7 +1034,7 @@ internal partial class Module1 {
 		nLength = max;
 		if (*(int*)((byte*)stringData + 12) > 1)
 		{
-			jr(str, nLength);
+			Fork(str, nLength);
 		}
 		else if (*(int*)((byte*)stringData + 8) < nLength)
 		{
@@ -1059,7 +1059,7 @@ internal partial class Module1 {
 				max = nLength;
 			}
 			allocLength = max;
-			jq(str, allocLength);
+			Reallocate(str, allocLength);
 		}
 	}
 
@@ -1712,7 +1712,7 @@ internal partial class Module1 {
 	internal static unsafe void SetLock(object value)
 	{
 		lockHandle = null;
-		ku(value);
+		AllocLockHandle(value);
 	}
 
 	[System.Diagnostics.DebuggerStepThrough]
@@ -1720,7 +1720,7 @@ internal partial class Module1 {
 	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 	internal static bool IsLockInitialized()
 	{
-		return kv() != null;
+		return GetLockObject() != null;
 	}
 
 	/// <summary>
@@ -1744,11 +1744,12 @@ internal partial class Module1 {
 	[System.Security.SecurityCritical]
 	internal static void RemoveLockRef()
 	{
-		// The last release calls kw. Every AddLockRef must be balanced by exactly one release.
+		// The last release calls FreeLockHandle. Every AddLockRef must be balanced by exactly one
+		// release.
 		lockRefCount = lockRefCount - 1;
 		if (lockRefCount == 0)
 		{
-			kw();
+			FreeLockHandle();
 		}
 	}
 
@@ -1756,14 +1757,14 @@ internal partial class Module1 {
 	[System.Security.SecurityCritical]
 	internal static void EnterLock()
 	{
-		System.Threading.Monitor.Enter(kv());
+		System.Threading.Monitor.Enter(GetLockObject());
 	}
 
 	[System.Diagnostics.DebuggerStepThrough]
 	[System.Security.SecurityCritical]
 	internal static void ExitLock()
 	{
-		System.Threading.Monitor.Exit(kv());
+		System.Threading.Monitor.Exit(GetLockObject());
 	}
 
 	/// <summary>
@@ -1916,9 +1917,9 @@ internal partial class Module1 {
 		{
 			// 128 bytes holds 32 four-byte entries, which matches the initial list size of 32.
 			System.IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-			fx = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-			gb = fx;
-			fy = 32u;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size_m = 32u;
 			num = 1;
 		}
 		return num;
@@ -1985,13 +1986,13 @@ internal partial class Module1 {
 	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 	internal static bool NeedsInitialization()
 	{
-		return ((lo() && !gi) || (lp() && !gp && __scrt_current_native_startup_state == 0));
+		return ((HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __scrt_current_native_startup_state == 0));
 	}
 
 	[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 	internal static bool GetStartupFlag()
 	{
-		return gg;
+		return startupFlag;
 	}
 
 	internal static void ResetDomainInitialized()
@@ -2032,15 +2033,15 @@ internal partial class Module1 {
 	[System.Security.SecuritySafeCritical]
 	internal static unsafe void InitializeDefaultAppDomain(d.LanguageSupport* support)
 	{
-		SetHandleText((bj*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		ls();
+		SetHandleText((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		InitializeDefaultDomain();
 	}
 
 	[System.Security.SecurityCritical]
 	[System.Diagnostics.DebuggerStepThrough]
 	internal static unsafe void RegisterUnloadEvents(d.LanguageSupport* support)
 	{
-		SetHandleText((bj*)support, "The C++ module failed to load during registration for the unload events.\n");
+		SetHandleText((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new System.EventHandler(DomainUnload));
 	}
 
@@ -2054,20 +2055,21 @@ internal partial class Module1 {
 	internal static unsafe int DefaultDomainExitCallback(void* cookie)
 	{
 		_exit_callback();
-		gi = false;
-		if (gm)
+		initializedPerProcess = false;
+		if (nativeStartedByModule)
 		{
 			_cexit();
 			__scrt_current_native_startup_state = 0;
-			gm = false;
+			nativeStartedByModule = false;
 		}
-		gp = false;
+		initializedNative = false;
 		return 0;
 	}
 
 	/// <summary>
 	/// Runs at most once per domain. The Exchange on uninitializeStarted stops a second unload
-	/// event from repeating exit callbacks. Only the caller that drops gj to zero runs mk.
+	/// event from repeating exit callbacks. Only the caller that drops domainCount to zero runs
+	/// UninitializeDefaultDomain.
 	/// </summary>
 	[System.Runtime.ConstrainedExecution.ReliabilityContract(
 		System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState,
@@ -2079,17 +2081,17 @@ internal partial class Module1 {
 	{
 		if (domainInitialized != 0 && System.Threading.Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
 		{
-			bool lastChance = System.Threading.Interlocked.Decrement(ref gj) == 0;
+			bool lastChance = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
 			AppExitCallback();
 			if (lastChance)
 			{
-				mk();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
 
 	/// <summary>
-	/// Undoes the gj increment from Initialize. Any failure here is wrapped together with the
+	/// Undoes the domainCount increment from Initialize. Any failure here is wrapped together with the
 	/// original exception so neither is lost.
 	/// </summary>
 	[System.Runtime.ConstrainedExecution.ReliabilityContract(
@@ -2102,11 +2104,11 @@ internal partial class Module1 {
 	{
 		try
 		{
-			bool lastChance = System.Threading.Interlocked.Decrement(ref gj) == 0;
+			bool lastChance = System.Threading.Interlocked.Decrement(ref domainCount) == 0;
 			AppExitCallback();
 			if (lastChance)
 			{
-				mk();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (System.Exception exception)
@@ -2122,14 +2124,14 @@ internal partial class Module1 {
 	[System.Security.SecurityCritical]
 	internal static unsafe d.LanguageSupport* ConstructLanguageSupport(d.LanguageSupport* support)
 	{
-		AllocHandle((bj*)support);
+		AllocHandle((gcroot*)support);
 		return support;
 	}
 
 	[System.Security.SecurityCritical]
 	internal static unsafe void DestroyLanguageSupport(d.LanguageSupport* support)
 	{
-		FreeHandle((bj*)support);
+		FreeHandle((gcroot*)support);
 	}
 
 	[System.Security.SecurityCritical]
@@ -2144,17 +2146,17 @@ internal partial class Module1 {
 		System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetHandleText((bj*)support, "The C++ module failed to load.\n");
+			SetHandleText((gcroot*)support, "The C++ module failed to load.\n");
 			System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
 			}
 			finally
 			{
-				System.Threading.Interlocked.Increment(ref gj);
+				System.Threading.Interlocked.Increment(ref domainCount);
 				increasedNumberOfThreadsSuccessfully = true;
 			}
-			mh(support);
+			InitializeLanguageSupport(support);
 		}
 		catch (System.Exception exception)
 		{
@@ -2164,7 +2166,7 @@ internal partial class Module1 {
 			}
 			// The handle text holds the message of the stage that failed, since each stage sets it
 			// before running.
-			ThrowModuleLoadException(GetHandleText((bj*)support), exception);
+			ThrowModuleLoadException(GetHandleText((gcroot*)support), exception);
 		}
 		catch
 		{
@@ -2172,7 +2174,7 @@ internal partial class Module1 {
 			{
 				Cleanup(support, null);
 			}
-			ThrowModuleLoadException(GetHandleText((bj*)support), null);
+			ThrowModuleLoadException(GetHandleText((gcroot*)support), null);
 		}
 	}
 
@@ -2181,7 +2183,7 @@ internal partial class Module1 {
 	/// run before GetHandleText, SetHandleText or FreeHandle.
 	/// </summary>
 	[System.Security.SecuritySafeCritical]
-	internal static unsafe string GetHandleText(bj* root)
+	internal static unsafe string GetHandleText(gcroot* root)
 	{
 		System.IntPtr p = new System.IntPtr(*(int*)root);
 		System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)p;
@@ -2190,7 +2192,7 @@ internal partial class Module1 {
 
 	[System.Security.SecurityCritical]
 	[System.Diagnostics.DebuggerStepThrough]
-	internal static unsafe bj* SetHandleText(bj* root, string t)
+	internal static unsafe gcroot* SetHandleText(gcroot* root, string t)
 	{
 		System.IntPtr p = new System.IntPtr(*(int*)root);
 		System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)p;
@@ -2200,7 +2202,7 @@ internal partial class Module1 {
 
 	[System.Security.SecurityCritical]
 	[System.Diagnostics.DebuggerStepThrough]
-	internal static unsafe void FreeHandle(bj* root)
+	internal static unsafe void FreeHandle(gcroot* root)
 	{
 		System.IntPtr p = new System.IntPtr(*(int*)root);
 		System.Runtime.InteropServices.GCHandle handle = (System.Runtime.InteropServices.GCHandle)p;
@@ -2212,7 +2214,7 @@ internal partial class Module1 {
 
 	[System.Diagnostics.DebuggerStepThrough]
 	[System.Security.SecuritySafeCritical]
-	internal static unsafe bj* AllocHandle(bj* root)
+	internal static unsafe gcroot* AllocHandle(gcroot* root)
 	{
 		// Starts with a null target; SetHandleText fills it in later.
 		System.IntPtr p = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);

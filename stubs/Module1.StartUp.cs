@@ -8,28 +8,28 @@ using System.Runtime.InteropServices;
 internal partial class Module1
 {
 	// Encoded begin and end of the process exit list, and its size in entries.
-	internal static unsafe delegate*<void>* fx;
-	internal static unsafe delegate*<void>* gb;
-	internal static uint fy;
+	internal static unsafe delegate*<void>* __onexitbegin_m;
+	internal static unsafe delegate*<void>* __onexitend_m;
+	internal static uint __exit_list_size_m;
 
 	// Start-up state: initialized flags, the native start-up flag and the count of domains started.
-	internal static bool gi;
-	internal static bool gp;
-	internal static bool gm;
-	internal static bool gg;
-	internal static int gj;
+	internal static bool initializedPerProcess;
+	internal static bool initializedNative;
+	internal static bool nativeStartedByModule;
+	internal static bool startupFlag;
+	internal static int domainCount;
 
 	internal static uint __scrt_native_dllmain_reason;
 	internal static int __scrt_current_native_startup_state;
 
 	/// <summary>Raises the HRESULT it is given.</summary>
-	internal static void hc(int hr)
+	internal static void AtlThrow(int hr)
 	{
 		throw Marshal.GetExceptionForHR(hr);
 	}
 
 	/// <summary>Releases the string's data: the last reference frees it.</summary>
-	internal static unsafe void ji(ATL.bi* str)
+	internal static unsafe void ReleaseStringData(ATL.CSimpleStringT* str)
 	{
 		byte* stringData = (byte*)str->m_pszData - 16;
 		*(int*)(stringData + 12) = *(int*)(stringData + 12) - 1;
@@ -40,7 +40,7 @@ internal partial class Module1
 	}
 
 	/// <summary>Copies a shared buffer into one of its own with room for nLength characters.</summary>
-	internal static unsafe void jr(ATL.bi* str, int nLength)
+	internal static unsafe void Fork(ATL.CSimpleStringT* str, int nLength)
 	{
 		byte* oldData = (byte*)str->m_pszData - 16;
 		int length = *(int*)(oldData + 4);
@@ -50,12 +50,12 @@ internal partial class Module1
 		*(int*)(newData + 8) = nLength;
 		*(int*)(newData + 12) = 1;
 		Buffer.MemoryCopy(oldData + 16, newData + 16, (nLength + 1) * 2, (Math.Min(length, nLength) + 1) * 2);
-		ji(str);
+		ReleaseStringData(str);
 		str->m_pszData = (char*)(newData + 16);
 	}
 
 	/// <summary>Grows an unshared buffer to allocLength characters.</summary>
-	internal static unsafe void jq(ATL.bi* str, int allocLength)
+	internal static unsafe void Reallocate(ATL.CSimpleStringT* str, int allocLength)
 	{
 		IntPtr newData = Marshal.ReAllocHGlobal((IntPtr)((byte*)str->m_pszData - 16), 16 + (allocLength + 1) * 2);
 		*(int*)((byte*)newData + 8) = allocLength;
@@ -63,19 +63,19 @@ internal partial class Module1
 	}
 
 	/// <summary>Stores the lock object in lockHandle.</summary>
-	internal static unsafe void ku(object value)
+	internal static unsafe void AllocLockHandle(object value)
 	{
 		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
-	/// <summary>Returns the lock object that ku stored, or null.</summary>
-	internal static unsafe object kv()
+	/// <summary>Returns the lock object that AllocLockHandle stored, or null.</summary>
+	internal static unsafe object GetLockObject()
 	{
 		return lockHandle != null ? GCHandle.FromIntPtr((IntPtr)lockHandle).Target : null;
 	}
 
 	/// <summary>Frees the lock object.</summary>
-	internal static unsafe void kw()
+	internal static unsafe void FreeLockHandle()
 	{
 		if (lockHandle != null)
 		{
@@ -85,24 +85,24 @@ internal partial class Module1
 	}
 
 	// The native start-up and exit steps: a C# build has no native half to start or end.
-	internal static void mk()
+	internal static void UninitializeDefaultDomain()
 	{
 	}
 
-	internal static unsafe void mh(CrtImplementationDetails.LanguageSupport* support)
+	internal static unsafe void InitializeLanguageSupport(CrtImplementationDetails.LanguageSupport* support)
 	{
 	}
 
-	internal static void ls()
+	internal static void InitializeDefaultDomain()
 	{
 	}
 
-	internal static bool lo()
+	internal static bool HasPerProcess()
 	{
 		return false;
 	}
 
-	internal static bool lp()
+	internal static bool HasNative()
 	{
 		return false;
 	}

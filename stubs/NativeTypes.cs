@@ -29,7 +29,7 @@ internal struct _GUID
 }
 
 /// <summary>A gcroot: the first field holds a GCHandle as a 32-bit integer.</summary>
-internal struct bj
+internal struct gcroot
 {
 	internal int handle;
 }
@@ -46,13 +46,13 @@ internal struct CCalibrationComp
 namespace ATL
 {
 	/// <summary>CStringW: one pointer to the characters, the string data header 16 bytes before them.</summary>
-	internal unsafe struct bh
+	internal unsafe struct CStringW
 	{
 		internal char* m_pszData;
 	}
 
-	/// <summary>CSimpleStringT, the base of bh, with the same layout.</summary>
-	internal unsafe struct bi
+	/// <summary>CSimpleStringT, the base of CStringW, with the same layout.</summary>
+	internal unsafe struct CSimpleStringT
 	{
 		internal char* m_pszData;
 	}
@@ -91,7 +91,7 @@ namespace CrtImplementationDetails
 	/// <summary>Holds the gcroot whose text names the start-up stage that runs.</summary>
 	internal struct LanguageSupport
 	{
-		internal bj _handle;
+		internal gcroot _handle;
 	}
 
 	/// <summary>Marks this module, so that its handle can be looked up.</summary>
