@@ -1,5 +1,5 @@
 using System;
-using d = CrtImplementationDetails;
+using CrtImplementationDetails;
 
 internal partial class Module1 {
 	[System.Runtime.InteropServices.DllImport("KERNEL32.dll", EntryPoint = "DecodePointer", SetLastError = false)]
@@ -36,25 +36,25 @@ internal partial class Module1 {
 	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static d.Progress progress1;
+	internal static Progress progress1;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
 	internal static int uninitializeStarted;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static d.Progress progress2;
+	internal static Progress progress2;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
 	internal static int domainInitialized;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static d.Progress progress3;
+	internal static Progress progress3;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
 	internal static bool isInitialized;
 
 	[System.Runtime.CompilerServices.FixedAddressValueType]
-	internal static d.Progress progress4;
+	internal static Progress progress4;
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig)]
 	[System.Security.SuppressUnmanagedCodeSecurity]
@@ -1942,22 +1942,22 @@ internal partial class Module1 {
 
 	internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
 	{
-		throw new d.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
 	{
-		throw new d.ModuleLoadException(errorMessage);
+		throw new ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException)
 	{
-		throw new d.ModuleLoadException(errorMessage, innerException);
+		throw new ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterModuleUninitializer(System.EventHandler handler)
 	{
-		d.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	[System.Security.SecuritySafeCritical]
@@ -2012,26 +2012,26 @@ internal partial class Module1 {
 
 	internal static void ResetProgress4()
 	{
-		progress4 = (d.Progress)0;
+		progress4 = (Progress)0;
 	}
 
 	internal static void ResetProgress3()
 	{
-		progress3 = (d.Progress)0;
+		progress3 = (Progress)0;
 	}
 
 	internal static void ResetProgress1()
 	{
-		progress1 = (d.Progress)0;
+		progress1 = (Progress)0;
 	}
 
 	internal static void ResetProgress2()
 	{
-		progress2 = (d.Progress)0;
+		progress2 = (Progress)0;
 	}
 
 	[System.Security.SecuritySafeCritical]
-	internal static unsafe void InitializeDefaultAppDomain(d.LanguageSupport* support)
+	internal static unsafe void InitializeDefaultAppDomain(LanguageSupport* support)
 	{
 		SetHandleText((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeDefaultDomain();
@@ -2039,7 +2039,7 @@ internal partial class Module1 {
 
 	[System.Security.SecurityCritical]
 	[System.Diagnostics.DebuggerStepThrough]
-	internal static unsafe void RegisterUnloadEvents(d.LanguageSupport* support)
+	internal static unsafe void RegisterUnloadEvents(LanguageSupport* support)
 	{
 		SetHandleText((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new System.EventHandler(DomainUnload));
@@ -2100,7 +2100,7 @@ internal partial class Module1 {
 	)]
 	[System.Security.SecurityCritical]
 	[System.Diagnostics.DebuggerStepThrough]
-	internal static unsafe void Cleanup(d.LanguageSupport* support, System.Exception innerException)
+	internal static unsafe void Cleanup(LanguageSupport* support, System.Exception innerException)
 	{
 		try
 		{
@@ -2122,14 +2122,14 @@ internal partial class Module1 {
 	}
 
 	[System.Security.SecurityCritical]
-	internal static unsafe d.LanguageSupport* ConstructLanguageSupport(d.LanguageSupport* support)
+	internal static unsafe LanguageSupport* ConstructLanguageSupport(LanguageSupport* support)
 	{
 		AllocHandle((gcroot*)support);
 		return support;
 	}
 
 	[System.Security.SecurityCritical]
-	internal static unsafe void DestroyLanguageSupport(d.LanguageSupport* support)
+	internal static unsafe void DestroyLanguageSupport(LanguageSupport* support)
 	{
 		FreeHandle((gcroot*)support);
 	}
@@ -2140,7 +2140,7 @@ internal partial class Module1 {
 		System.Runtime.ConstrainedExecution.Consistency.WillNotCorruptState,
 		System.Runtime.ConstrainedExecution.Cer.Success
 	)]
-	internal static unsafe void Initialize(d.LanguageSupport* support)
+	internal static unsafe void Initialize(LanguageSupport* support)
 	{
 		bool increasedNumberOfThreadsSuccessfully = false;
 		System.Runtime.CompilerServices.RuntimeHelpers.PrepareConstrainedRegions();
@@ -2225,7 +2225,7 @@ internal partial class Module1 {
 	[System.Diagnostics.DebuggerStepThrough]
 	internal static System.ModuleHandle GetThisModuleHandle()
 	{
-		return typeof(d.ThisModule).Module.ModuleHandle;
+		return typeof(ThisModule).Module.ModuleHandle;
 	}
 
 	[System.Diagnostics.DebuggerStepThrough]
