@@ -1127,7 +1127,6 @@ internal partial class Module1 {
 				{
 					*dataMin = val;
 				}
-				val = *(data + i);
 				if (val > *dataMax)
 				{
 					*dataMax = val;
@@ -1569,101 +1568,101 @@ internal partial class Module1 {
 	/// </summary>
 	internal static void SByteToInt(sbyte[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void ByteToInt(byte[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void Int16ToInt(short[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void UInt16ToInt(ushort[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void Int32ToInt(int[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void UInt32ToInt(uint[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void Int64ToInt(long[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void UInt64ToInt(ulong[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void SingleToInt(float[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round((double)@in[dataLength]);
+			@out[i] = (int)Math.Round((double)@in[i]);
 		}
 	}
 
 	internal static void DoubleToInt(double[] @in, int[] @out)
 	{
-		int dataLength;
+		int i;
 
-		for (dataLength = 0; dataLength < @in.Length; dataLength++)
+		for (i = 0; i < @in.Length; i++)
 		{
-			@out[dataLength] = (int)Math.Round(@in[dataLength]);
+			@out[i] = (int)Math.Round(@in[i]);
 		}
 	}
 
@@ -1684,7 +1683,6 @@ internal partial class Module1 {
 			{
 				min = val;
 			}
-			val = data[i];
 			if (val > max)
 			{
 				max = val;
@@ -1825,13 +1823,12 @@ internal partial class Module1 {
 	[System.Security.SecurityCritical]
 	internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
 	{
-		bool expected = true;
-		delegate*<void> bt = null;
+		delegate*<void> added = null;
 		if (func == null)
 		{
 			return -1;
 		}
-		if (GlobalLock() == expected)
+		if (GlobalLock())
 		{
 			try
 			{
@@ -1888,7 +1885,7 @@ internal partial class Module1 {
 				}
 				*__ponexitend = func;
 				__ponexitend = __ponexitend + 1;
-				bt = func;
+				added = func;
 				*__ponexitbegin_e = (delegate*<void>*)EncodePointer((void*)__ponexitbegin);
 				*__ponexitend_e = (delegate*<void>*)EncodePointer((void*)__ponexitend);
 			}
@@ -1899,7 +1896,7 @@ internal partial class Module1 {
 			{
 				GlobalUnlock();
 			}
-			if (bt != null)
+			if (added != null)
 			{
 				return 0;
 			}
@@ -1911,26 +1908,24 @@ internal partial class Module1 {
 	[System.Diagnostics.DebuggerStepThrough]
 	internal static unsafe int _initatexit_m()
 	{
-		bool flag = true;
-		int num = 0;
-		if (AllocGlobalLock() == flag)
+		int result = 0;
+		if (AllocGlobalLock())
 		{
 			// 128 bytes holds 32 four-byte entries, which matches the initial list size of 32.
 			System.IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
 			__onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size_m = 32u;
-			num = 1;
+			result = 1;
 		}
-		return num;
+		return result;
 	}
 
 	[System.Security.SecurityCritical]
 	[System.Diagnostics.DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		bool flag = true;
-		if (AllocGlobalLock() == flag)
+		if (AllocGlobalLock())
 		{
 			System.IntPtr intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
@@ -2012,22 +2007,22 @@ internal partial class Module1 {
 
 	internal static void ResetProgress4()
 	{
-		progress4 = (Progress)0;
+		progress4 = Progress.NotStarted;
 	}
 
 	internal static void ResetProgress3()
 	{
-		progress3 = (Progress)0;
+		progress3 = Progress.NotStarted;
 	}
 
 	internal static void ResetProgress1()
 	{
-		progress1 = (Progress)0;
+		progress1 = Progress.NotStarted;
 	}
 
 	internal static void ResetProgress2()
 	{
-		progress2 = (Progress)0;
+		progress2 = Progress.NotStarted;
 	}
 
 	[System.Security.SecuritySafeCritical]
