@@ -113,10 +113,9 @@ public partial class CRecomposer : IDisposable
 
 	private unsafe void Release()
 	{
-		ushort* pwLut = m_pwLut;
-		if (pwLut != null)
+		if (m_pwLut != null)
 		{
-			NativeHeap.DeleteArray(pwLut);
+			NativeHeap.DeleteArray(m_pwLut);
 		}
 		m_pwLut = null;
 		m_sLimits = null;
@@ -134,20 +133,20 @@ public partial class CRecomposer : IDisposable
 		{
 			return 0;
 		}
-		int num = 0;
-		while (num < m_ListInputInfo.Count)
+		int nIndex = 0;
+		while (nIndex < m_ListInputInfo.Count)
 		{
-			if (m_ListInputInfo[num].nNucTableIndex == recInf.nNucTableIndex)
+			if (m_ListInputInfo[nIndex].nNucTableIndex == recInf.nNucTableIndex)
 			{
-				m_ListInputInfo[num] = recInf;
+				m_ListInputInfo[nIndex] = recInf;
 				return 1;
 			}
-			if (m_ListInputInfo[num].nNucTableIndex > recInf.nNucTableIndex)
+			if (m_ListInputInfo[nIndex].nNucTableIndex > recInf.nNucTableIndex)
 			{
-				m_ListInputInfo.Insert(num, recInf);
+				m_ListInputInfo.Insert(nIndex, recInf);
 				return 1;
 			}
-			num++;
+			nIndex++;
 		}
 		m_ListInputInfo.Add(recInf);
 		return 1;
@@ -159,16 +158,14 @@ public partial class CRecomposer : IDisposable
 	/// </summary>
 	public unsafe void ResetParam()
 	{
-		ushort* pSavedFrame = m_pSavedFrame;
-		if (pSavedFrame != null)
+		if (m_pSavedFrame != null)
 		{
-			NativeHeap.DeleteArray(pSavedFrame);
+			NativeHeap.DeleteArray(m_pSavedFrame);
 		}
 		m_pSavedFrame = null;
-		List<sRecInfo> listInputInfo = m_ListInputInfo;
-		if (listInputInfo != null)
+		if (m_ListInputInfo != null)
 		{
-			listInputInfo.Clear();
+			m_ListInputInfo.Clear();
 			if (m_ListInputInfo is IDisposable disposable)
 			{
 				disposable.Dispose();
@@ -179,7 +176,7 @@ public partial class CRecomposer : IDisposable
 
 	public unsafe int TransformFrame(uint dwSize, ushort* pwInputFrame, IntPtr psInputInfoImage, ushort* pwOutputFrame, IntPtr psOutputInfoImage, uint dwNbrFrameNeed, uint dwNoStartWithNucIndex)
 	{
-		return TransformFrame(dwSize, pwInputFrame, (InfoImageStruct*)(void*)psInputInfoImage, pwOutputFrame, (InfoImageStruct*)(void*)psOutputInfoImage, dwNbrFrameNeed, dwNoStartWithNucIndex);
+		return TransformFrame(dwSize, pwInputFrame, (InfoImageStruct*)psInputInfoImage, pwOutputFrame, (InfoImageStruct*)psOutputInfoImage, dwNbrFrameNeed, dwNoStartWithNucIndex);
 	}
 
 	/// <summary>
@@ -187,7 +184,7 @@ public partial class CRecomposer : IDisposable
 	/// </summary>
 	public unsafe int TransformFrame(uint dwSize, ushort* pwInputFrame, IntPtr psInputInfoImage, ushort* pwOutputFrame, IntPtr psOutputInfoImage)
 	{
-		return TransformFrame(dwSize, pwInputFrame, (InfoImageStruct*)(void*)psInputInfoImage, pwOutputFrame, (InfoImageStruct*)(void*)psOutputInfoImage, 1u, 0u);
+		return TransformFrame(dwSize, pwInputFrame, (InfoImageStruct*)psInputInfoImage, pwOutputFrame, (InfoImageStruct*)psOutputInfoImage, 1u, 0u);
 	}
 
 	public void GetRecomposedParam(ref sRecInfo recInf)
@@ -209,13 +206,13 @@ public partial class CRecomposer : IDisposable
 	{
 		if (pCalibFactor2 != null && pCalibFactor1 != null)
 		{
-			if (pCalibFactor1->nCalibrationTypeId == pCalibFactor2->nCalibrationTypeId && pCalibFactor1->nValidDLMax == pCalibFactor2->nValidDLMax && pCalibFactor1->nValidDLMin == pCalibFactor2->nValidDLMin && *(int*)pCalibFactor1 == *(int*)pCalibFactor2 && pCalibFactor1->fCalibTempMax == pCalibFactor2->fCalibTempMax && pCalibFactor1->fCalibTempMin == pCalibFactor2->fCalibTempMin && pCalibFactor1->fLogIntercept == pCalibFactor2->fLogIntercept && pCalibFactor1->fLogSlope == pCalibFactor2->fLogSlope && pCalibFactor1->fStreamP2 == pCalibFactor2->fStreamP2 && pCalibFactor1->fOffsetDL == pCalibFactor2->fOffsetDL && pCalibFactor1->fOffsetIT == pCalibFactor2->fOffsetIT && pCalibFactor1->fStreamOffset == pCalibFactor2->fStreamOffset && pCalibFactor1->fTransOptics == pCalibFactor2->fTransOptics)
+			if (pCalibFactor1->nCalibrationTypeId == pCalibFactor2->nCalibrationTypeId && pCalibFactor1->nValidDLMax == pCalibFactor2->nValidDLMax && pCalibFactor1->nValidDLMin == pCalibFactor2->nValidDLMin && pCalibFactor1->nReserved == pCalibFactor2->nReserved && pCalibFactor1->fCalibTempMax == pCalibFactor2->fCalibTempMax && pCalibFactor1->fCalibTempMin == pCalibFactor2->fCalibTempMin && pCalibFactor1->fLogIntercept == pCalibFactor2->fLogIntercept && pCalibFactor1->fLogSlope == pCalibFactor2->fLogSlope && pCalibFactor1->fStreamP2 == pCalibFactor2->fStreamP2 && pCalibFactor1->fOffsetDL == pCalibFactor2->fOffsetDL && pCalibFactor1->fOffsetIT == pCalibFactor2->fOffsetIT && pCalibFactor1->fStreamOffset == pCalibFactor2->fStreamOffset && pCalibFactor1->fTransOptics == pCalibFactor2->fTransOptics)
 			{
 				return 1;
 			}
 			return 0;
 		}
-		Debug.Assert(condition: false);
+		Debug.Assert(false);
 		return 0;
 	}
 
@@ -226,55 +223,53 @@ public partial class CRecomposer : IDisposable
 	/// </summary>
 	protected unsafe ushort ChoosePixel(ushort wLastDlValue, uint dwPixel, ushort wNucIndexOrg, ushort wNucIndexOld, int bUp, ushort* pwFinalNucIndex)
 	{
-		ushort num = wLastDlValue;
-		sSwitchLimits[] sLimits = m_sLimits;
-		if (sLimits != null)
+		ushort wDlValue = wLastDlValue;
+		if (m_sLimits != null)
 		{
-			ushort* pSavedFrame = m_pSavedFrame;
-			if (pSavedFrame != null)
+			if (m_pSavedFrame != null)
 			{
-				sSwitchLimits sSwitchLimits = sLimits[wNucIndexOrg];
-				if (pSavedFrame[m_dwSize * wNucIndexOrg + dwPixel] != 0)
+				sSwitchLimits sLimits = m_sLimits[wNucIndexOrg];
+				if (m_pSavedFrame[m_dwSize * wNucIndexOrg + dwPixel] != 0)
 				{
-					pwFinalNucIndex[0] = wNucIndexOrg;
+					*pwFinalNucIndex = wNucIndexOrg;
 					// Masks the sample down to the valid input bits before comparing it with the
 					// limits.
-					num = (ushort)(m_pSavedFrame[m_dwSize * wNucIndexOrg + dwPixel] & m_wMaxInputLevel);
-					if (num >= sSwitchLimits.wDLMaxLimit)
+					wDlValue = (ushort)(m_pSavedFrame[m_dwSize * wNucIndexOrg + dwPixel] & m_wMaxInputLevel);
+					if (wDlValue >= sLimits.wDLMaxLimit)
 					{
-						ushort num2 = (ushort)sSwitchLimits.nNucTableUpIndex;
+						ushort wNucIndexUp = (ushort)sLimits.nNucTableUpIndex;
 						// Skipping the previous and current table stops the walk from bouncing
 						// between two tables forever.
-						if (wNucIndexOld != num2 && wNucIndexOrg != num2)
+						if (wNucIndexOld != wNucIndexUp && wNucIndexOrg != wNucIndexUp)
 						{
-							num = ChoosePixel(num, dwPixel, num2, wNucIndexOrg, 1, pwFinalNucIndex);
+							wDlValue = ChoosePixel(wDlValue, dwPixel, wNucIndexUp, wNucIndexOrg, 1, pwFinalNucIndex);
 						}
 					}
-					else if (num <= sSwitchLimits.wDLMinLimit)
+					else if (wDlValue <= sLimits.wDLMinLimit)
 					{
-						ushort num3 = (ushort)sSwitchLimits.nNucTableDownIndex;
+						ushort wNucIndexDown = (ushort)sLimits.nNucTableDownIndex;
 						// Going back down into the table just left keeps the last level but
 						// reports the Down table as the final one.
-						if (wNucIndexOld == num3)
+						if (wNucIndexOld == wNucIndexDown)
 						{
-							num = wLastDlValue;
-							*pwFinalNucIndex = num3;
+							wDlValue = wLastDlValue;
+							*pwFinalNucIndex = wNucIndexDown;
 						}
-						else if (wNucIndexOrg != num3)
+						else if (wNucIndexOrg != wNucIndexDown)
 						{
-							num = ChoosePixel(num, dwPixel, num3, wNucIndexOrg, 0, pwFinalNucIndex);
+							wDlValue = ChoosePixel(wDlValue, dwPixel, wNucIndexDown, wNucIndexOrg, 0, pwFinalNucIndex);
 						}
 					}
 				}
 				else
 				{
-					ushort num4 = (ushort)((bUp != 0) ? sSwitchLimits.nNucTableUpIndex : sSwitchLimits.nNucTableDownIndex);
-					if (wNucIndexOrg != num4 && wNucIndexOld != num4)
+					ushort wNucIndexNext = (ushort)((bUp != 0) ? sLimits.nNucTableUpIndex : sLimits.nNucTableDownIndex);
+					if (wNucIndexOrg != wNucIndexNext && wNucIndexOld != wNucIndexNext)
 					{
-						num = ChoosePixel(wLastDlValue, dwPixel, num4, wNucIndexOrg, bUp, pwFinalNucIndex);
+						wDlValue = ChoosePixel(wLastDlValue, dwPixel, wNucIndexNext, wNucIndexOrg, bUp, pwFinalNucIndex);
 					}
 				}
-				return num;
+				return wDlValue;
 			}
 		}
 		return wLastDlValue;
