@@ -13,7 +13,7 @@ public class CNUCCalibrationParam : IDisposable
 
 	public unsafe CNUCCalibrationParam()
 	{
-		m_pstructCalibParam = (CCnucFile._CNUC_CALIBRATION*)NativeHeap.New(52u);
+		m_pstructCalibParam = (CCnucFile._CNUC_CALIBRATION*)NativeHeap.New((uint)sizeof(CCnucFile._CNUC_CALIBRATION));
 	}
 
 	/// <summary>
@@ -21,10 +21,9 @@ public class CNUCCalibrationParam : IDisposable
 	/// </summary>
 	private unsafe void Release()
 	{
-		CCnucFile._CNUC_CALIBRATION* pstructCalibParam = m_pstructCalibParam;
-		if (pstructCalibParam != null)
+		if (m_pstructCalibParam != null)
 		{
-			NativeHeap.Delete(pstructCalibParam, 52u);
+			NativeHeap.Delete(m_pstructCalibParam, (uint)sizeof(CCnucFile._CNUC_CALIBRATION));
 		}
 		// Nulling the pointer makes a second Release do nothing.
 		m_pstructCalibParam = null;
