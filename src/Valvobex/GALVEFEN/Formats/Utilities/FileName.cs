@@ -41,12 +41,11 @@ public class FileName
 			return;
 		}
 		nDigitFound = 0;
-		char[] array = m_mstrBaseFileName.ToCharArray();
 		// Scans from the end and stops at the first non-digit, so only the trailing run counts;
 		// "a1b22" gives 2 digits.
-		for (int num = m_mstrBaseFileName.Length - 1; num >= 0; num--)
+		for (int nIndex = m_mstrBaseFileName.Length - 1; nIndex >= 0; nIndex--)
 		{
-			char c = array[num];
+			char c = m_mstrBaseFileName[nIndex];
 			if (c >= '0' && c <= '9')
 			{
 				nDigitFound++;
@@ -69,7 +68,7 @@ public class FileName
 	/// </summary>
 	public void UpdateFileNameNumber(int nDigit, uint dwStart)
 	{
-		string text = "";
+		string mstrFormat = "";
 		uint dwNumber = 0u;
 		string mstrPrefix = "";
 		int nDigitFound = 0;
@@ -80,20 +79,20 @@ public class FileName
 		GetBaseFileNamePrefix(ref mstrPrefix, ref nDigitFound, ref dwNumber);
 		// Builds a format such as "{0:0000}", whose zeros set the minimum width. A longer number
 		// is never cut.
-		text = "{0:";
+		mstrFormat = "{0:";
 		if (0 < nDigit)
 		{
-			int num = nDigit;
+			int nCount = nDigit;
 			do
 			{
-				text += "0";
-				num--;
+				mstrFormat += "0";
+				nCount--;
 			}
-			while (num > 0);
+			while (nCount > 0);
 		}
-		text += "}";
-		text = mstrPrefix + text;
-		m_mstrBaseFileName = string.Format(text, dwStart);
+		mstrFormat += "}";
+		mstrFormat = mstrPrefix + mstrFormat;
+		m_mstrBaseFileName = string.Format(mstrFormat, dwStart);
 	}
 
 	/// <summary>
@@ -106,20 +105,20 @@ public class FileName
 		int nDigitFound = 0;
 		GetBaseFileNamePrefix(ref mstrPrefix, ref nDigitFound, ref dwNumber);
 		dwNumber++;
-		string text = "{0:";
+		string mstrFormat = "{0:";
 		if (0 < nDigitFound)
 		{
-			int num = 0;
+			int nIndex = 0;
 			do
 			{
-				text += "0";
-				num++;
+				mstrFormat += "0";
+				nIndex++;
 			}
-			while (num < nDigitFound);
+			while (nIndex < nDigitFound);
 		}
-		text += "}";
-		text = mstrPrefix + text;
-		m_mstrBaseFileName = string.Format(text, dwNumber);
+		mstrFormat += "}";
+		mstrFormat = mstrPrefix + mstrFormat;
+		m_mstrBaseFileName = string.Format(mstrFormat, dwNumber);
 	}
 
 	/// <summary>
@@ -131,39 +130,38 @@ public class FileName
 		string mstrPrefix = "";
 		int nDigitFound = 0;
 		GetBaseFileNamePrefix(ref mstrPrefix, ref nDigitFound, ref dwNumber);
-		uint num = 1u;
+		uint dwModulo = 1u;
 		if (0 < nDigitFound)
 		{
-			int num2 = nDigitFound;
+			int nCount = nDigitFound;
 			do
 			{
 				// With ten or more digits this power of ten wraps past uint.MaxValue.
-				num *= 10;
-				num2--;
+				dwModulo *= 10;
+				nCount--;
 			}
-			while (num2 > 0);
+			while (nCount > 0);
 		}
 		// A negative nIncrement is added as its two's-complement value, so the uint sum wraps.
 		dwNumber += (uint)nIncrement;
-		uint num3 = dwNumber;
 		if (!bAllowOverflow)
 		{
-			dwNumber = num3 % num;
+			dwNumber = dwNumber % dwModulo;
 		}
-		string text = "{0:";
-		int num4 = 0;
+		string mstrFormat = "{0:";
+		int nIndex = 0;
 		if (0 < nDigitFound)
 		{
 			do
 			{
-				text += "0";
-				num4++;
+				mstrFormat += "0";
+				nIndex++;
 			}
-			while (num4 < nDigitFound);
+			while (nIndex < nDigitFound);
 		}
-		text += "}";
-		text = mstrPrefix + text;
-		m_mstrBaseFileName = string.Format(text, dwNumber);
+		mstrFormat += "}";
+		mstrFormat = mstrPrefix + mstrFormat;
+		m_mstrBaseFileName = string.Format(mstrFormat, dwNumber);
 	}
 
 	/// <summary>
