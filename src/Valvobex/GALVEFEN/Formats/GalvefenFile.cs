@@ -285,7 +285,7 @@ namespace Valvobex.GALVEFEN.Formats
 			writer.Write((UInt32)header.Flags);
 			// UInt64.MaxValue written here means "size unknown, runs to end of stream", which the
 			// scan resolves.
-			writer.Write((UInt64)header.Size);
+			writer.Write(header.Size);
 			writer.Write(header.Crc);
 		}
 		
@@ -397,12 +397,11 @@ namespace Valvobex.GALVEFEN.Formats
 
 			// Width and height are truncated to 16 bits.
 			nucFile.Width = (UInt16)(reader.ReadUInt32());
-			UInt16	sensorHeight = (UInt16)(reader.ReadUInt32());
-			nucFile.Height = sensorHeight;
+			nucFile.Height = (UInt16)(reader.ReadUInt32());
 
 			// The pixel count fits in 32 bits, since 65535 * 65535 stays below UInt32.MaxValue.
 			// The byte counts are widened to Int64 so that multiplying by 4 cannot overflow.
-			UInt32	num = ((UInt32)(nucFile.Width) * (UInt32)(sensorHeight));
+			UInt32	pixelCount = ((UInt32)(nucFile.Width) * (UInt32)(nucFile.Height));
 
 			// One flag byte plus 15 padding bytes end the 32-byte correction header: 4+4+4+4+1+15
 			// = 32.
@@ -413,19 +412,19 @@ namespace Valvobex.GALVEFEN.Formats
 			// is set, so a missing section shifts the ones after it.
 			if ((flags & 0x01) != 0)
 			{
-				nucFile.Gain = ArrayConverter.ToSingle(ReadAvailableBytes(reader, (Int64)num * 4));
+				nucFile.Gain = ArrayConverter.ToSingle(ReadAvailableBytes(reader, (Int64)pixelCount * 4));
 			}
 
 			if ((flags & 0x02) != 0)
 			{
-				nucFile.Offset = ArrayConverter.ToInt16(ReadAvailableBytes(reader, (Int64)num * 2));
+				nucFile.Offset = ArrayConverter.ToInt16(ReadAvailableBytes(reader, (Int64)pixelCount * 2));
 			}
 
 			if ((flags & 0x04) != 0)
 			{
 				// Both bad-pixel arrays share flag bit 0x04, so they are always read together.
-				nucFile.BadPixelFlag = ReadAvailableBytes(reader, (Int64)num);
-				nucFile.BadPixelMap = ArrayConverter.ToUInt32(ReadAvailableBytes(reader, (Int64)num * 4));
+				nucFile.BadPixelFlag = ReadAvailableBytes(reader, (Int64)pixelCount);
+				nucFile.BadPixelMap = ArrayConverter.ToUInt32(ReadAvailableBytes(reader, (Int64)pixelCount * 4));
 			}
 
 			nucFile.Preset = preset;
@@ -485,7 +484,7 @@ namespace Valvobex.GALVEFEN.Formats
 			//	Write header
 			writer.Write((UInt32)32);
 			// 0x10000 is 1.0 in 16:16 format.
-			writer.Write((UInt32)header.Version);
+			writer.Write(header.Version);
 			writer.Write((UInt32)nuc.Width);
 			writer.Write((UInt32)nuc.Height);
 
@@ -501,10 +500,9 @@ namespace Valvobex.GALVEFEN.Formats
 			IOUtil.WriteZeros(writer, 15);
 
 			//	Write data
-			Single[]		gain = nuc.Gain;
-			if (gain != null)
+			if (nuc.Gain != null)
 			{
-				IOUtil.WriteSingles(writer, gain);
+				IOUtil.WriteSingles(writer, nuc.Gain);
 			}
 			if ((flags & 0x02) != 0)
 			{
@@ -514,15 +512,13 @@ namespace Valvobex.GALVEFEN.Formats
 			// is shorter than the reader expects, and the reader returns a short map.
 			if ((flags & 0x04) != 0)
 			{
-				Byte[]		flag = nuc.BadPixelFlag;
-				if (flag != null)
+				if (nuc.BadPixelFlag != null)
 				{
-					writer.Write(flag);
+					writer.Write(nuc.BadPixelFlag);
 				}
-				UInt32[]	map = nuc.BadPixelMap;
-				if (map != null)
+				if (nuc.BadPixelMap != null)
 				{
-					IOUtil.WriteUInt32s(writer, map);
+					IOUtil.WriteUInt32s(writer, nuc.BadPixelMap);
 				}
 			}
 			AddBlock(header, stream);
@@ -746,10 +742,7 @@ namespace Valvobex.GALVEFEN.Formats
 						if (mBlocks[j].TypeId == FreeBlockTypeId)
 						{
 							//	Coalesce all three free blocks
-							UInt64 tmp1 = (mBlocks[j].DataOffset - mBlocks[i - 1].DataOffset);
-							UInt64 bsize = (mBlocks[j].Size + tmp1);
-
-							mBlocks[i - 1].Size = bsize;
+							mBlocks[i - 1].Size = mBlocks[j].Size + (mBlocks[j].DataOffset - mBlocks[i - 1].DataOffset);
 
 							mBlocks.RemoveAt(j);
 							// Removing j before i keeps i at the correct index.
@@ -763,10 +756,7 @@ namespace Valvobex.GALVEFEN.Formats
 					}
 
 					//	Coalesce the current and previous free block
-					UInt64 tmp2 = (mBlocks[i].DataOffset - mBlocks[i-1].DataOffset);
-					UInt64 blkSize = (mBlocks[i].Size + tmp2);
-
-					mBlocks[i - 1].Size = blkSize;
+					mBlocks[i - 1].Size = mBlocks[i].Size + (mBlocks[i].DataOffset - mBlocks[i-1].DataOffset);
 
 					mBlocks.RemoveAt(i);
 
@@ -781,12 +771,9 @@ namespace Valvobex.GALVEFEN.Formats
 						if (mBlocks[j].TypeId == FreeBlockTypeId)
 						{
 							//	Coalesce the current and subsequent free block
-							UInt64 tmp3 = (mBlocks[j].DataOffset - mBlocks[i].DataOffset);
-							UInt64 blkSize = mBlocks[j].Size + tmp3;
-
 							//	Adjust size in new free block
 							//	... flags set to zero
-							mBlocks[i].Size = blkSize;
+							mBlocks[i].Size = mBlocks[j].Size + (mBlocks[j].DataOffset - mBlocks[i].DataOffset);
 							mBlocks[i].Flags = BlockFlags.None;
 							mBlocks[i].TypeId = FreeBlockTypeId;
 							mBlocks[i].Name = String.Empty;
@@ -874,7 +861,7 @@ namespace Valvobex.GALVEFEN.Formats
 			FileBlockTypeId = new Guid("{9C3C13F6-1A10-49C5-86C9-ACF8A928DCC6}");
 			RCalBlockTypeId = new Guid("{E5D7371A-BD64-448F-8240-6FDFA6FC0110}");
 			CorrectionBlockTypeId = new Guid("{4AD3EFCE-D157-4203-BFC2-3979EE047FE4}");
-			FreeBlockTypeId = new Guid("{00000000-0000-0000-0000-000000000000}");
+			FreeBlockTypeId = Guid.Empty;
 		}
 	}
 }
