@@ -307,13 +307,11 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             // output buffer unwritten; the caller must not rely on dataOut being filled.
             if (preset < Norms.Length)
             {
-                NormFile temp = Norms[preset];
-                if (temp != null)
-                    if (temp.HasTables)
+                NormFile norm = Norms[preset];
+                if (norm != null)
+                    if (norm.HasTables)
                     {
-                        NormFile current = Norms[preset];
-                        // current is the same object as temp; both read Norms[preset].
-                        ApplyNUC(dataIn, dataOut, lengthInOut, current.Gain, current.Offset, current.BadPixelMap);
+                        ApplyNUC(dataIn, dataOut, lengthInOut, norm.Gain, norm.Offset, norm.BadPixelMap);
                     }
             }
         }
@@ -330,12 +328,11 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             // returned unchanged.
             if (preset < Norms.Length)
             {
-                NormFile temp = Norms[preset];
-                if (temp != null)
-                    if (temp.HasTables)
+                NormFile norm = Norms[preset];
+                if (norm != null)
+                    if (norm.HasTables)
                     {
-                        NormFile current = Norms[preset];
-                        ApplyNUC(data, 0, current.Gain, current.Offset, current.BadPixelMap);
+                        ApplyNUC(data, 0, norm.Gain, norm.Offset, norm.BadPixelMap);
                     }
             }
         }
@@ -351,12 +348,11 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
         {
             if (preset < Norms.Length)
             {
-                NormFile temp = Norms[preset];
-                if (temp != null)
-                    if (temp.HasTables)
+                NormFile norm = Norms[preset];
+                if (norm != null)
+                    if (norm.HasTables)
                     {
-                        NormFile current = Norms[preset];
-                        ApplyNUC(data, offset, current.Gain, current.Offset, current.BadPixelMap);
+                        ApplyNUC(data, offset, norm.Gain, norm.Offset, norm.BadPixelMap);
                     }
             }
         }
