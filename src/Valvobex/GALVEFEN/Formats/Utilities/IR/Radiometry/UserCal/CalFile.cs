@@ -325,10 +325,9 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         // entries need n*16 bytes. The product is formed in ulong so a huge count
                         // cannot wrap before the check.
                         EnsureAvailable(stream, (ulong)numLookupValues * 16);
-                        // n - 1 + 1 is computed in uint. For n = 0 it wraps to uint.MaxValue
-                        // and back to 0, so the arrays are empty, as SaveBinary and GetLookup need.
-                        newCalPage.Radiance = new double[numLookupValues - 1 + 1];
-                        newCalPage.Temperature = new double[numLookupValues - 1 + 1];
+                        // For n = 0 the arrays are empty, as SaveBinary and GetLookup need.
+                        newCalPage.Radiance = new double[numLookupValues];
+                        newCalPage.Temperature = new double[numLookupValues];
                         if(numLookupValues != 0) {
                             uint j;
                             if(numLookupValues > 0) {
@@ -408,10 +407,10 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
 
                     uint SpectralResponseLength = reader.ReadUInt32();
                     // n entries of x and y doubles take 16 bytes each. With n = 0 both arrays
-                    // become empty, because of the uint wrap in n - 1 + 1.
+                    // become empty.
                     EnsureAvailable(stream, (ulong)SpectralResponseLength * 16);
-                    this.SpectralResponse.x = new double[SpectralResponseLength - 1 + 1];
-                    this.SpectralResponse.y = new double[SpectralResponseLength - 1 + 1];
+                    this.SpectralResponse.x = new double[SpectralResponseLength];
+                    this.SpectralResponse.y = new double[SpectralResponseLength];
 
                     uint m;
                     if(SpectralResponseLength > 0) {
@@ -429,10 +428,10 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     // Each Modtran entry is three doubles: a shared x, total transmission, and
                     // path thermal. So n entries take n*24 bytes.
                     EnsureAvailable(stream, (ulong)ModtranLength * 24);
-                    this.ModtranTotTrans.x = new double[ModtranLength - 1 + 1];
-                    this.ModtranTotTrans.y = new double[ModtranLength - 1 + 1];
-                    this.ModtranPthThrml.x = new double[ModtranLength - 1 + 1];
-                    this.ModtranPthThrml.y = new double[ModtranLength - 1 + 1];
+                    this.ModtranTotTrans.x = new double[ModtranLength];
+                    this.ModtranTotTrans.y = new double[ModtranLength];
+                    this.ModtranPthThrml.x = new double[ModtranLength];
+                    this.ModtranPthThrml.y = new double[ModtranLength];
                     if(ModtranLength > 0) {
                         for(m = 0; m < ModtranLength; m++) {
                             // The same x value is written into both x arrays, so the two curves
@@ -461,8 +460,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         for(m = 0; m < this.Responses.Count; m++) {
                             uint AdditionalResponseLength = reader.ReadUInt32();
                             EnsureAvailable(stream, (ulong)AdditionalResponseLength * 16);
-                            this.Responses[(int)m].Data.x = new double[AdditionalResponseLength - 1 + 1];
-                            this.Responses[(int)m].Data.y = new double[AdditionalResponseLength - 1 + 1];
+                            this.Responses[(int)m].Data.x = new double[AdditionalResponseLength];
+                            this.Responses[(int)m].Data.y = new double[AdditionalResponseLength];
 
                             uint k;
                             if(AdditionalResponseLength > 0) {
@@ -503,7 +502,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
 
                             uint numLookupValues = reader.ReadUInt32();
                             EnsureAvailable(stream, (ulong)numLookupValues * 8);
-                            this.CalPages[(int)additionalCalPoints].Coefficients = new double[numLookupValues - 1 + 1];
+                            this.CalPages[(int)additionalCalPoints].Coefficients = new double[numLookupValues];
 
                             if(numLookupValues > 0) {
                                 for(o = 0; o < numLookupValues; o++) {
@@ -517,7 +516,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                             numCalPages = reader.ReadUInt32();
                             // Coefficients are single doubles, so n values take n*8 bytes.
                             EnsureAvailable(stream, (ulong)numCalPages * 8);
-                            this.CalPages[(int)additionalCalPoints].TempCoefficients = new double[numCalPages - 1 + 1];
+                            this.CalPages[(int)additionalCalPoints].TempCoefficients = new double[numCalPages];
 
                             if(numCalPages > 0) {
                                 for(n = 0; n < numCalPages; n++) {
@@ -548,7 +547,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                             this.CalPages[(int)additionalCalPoints].OrderUsed = reader.ReadInt32();
                             uint numLookupValues = reader.ReadUInt32();
                             EnsureAvailable(stream, (ulong)numLookupValues * 8);
-                            this.CalPages[(int)additionalCalPoints].CoeffsUsed = new double[numLookupValues - 1 + 1];
+                            this.CalPages[(int)additionalCalPoints].CoeffsUsed = new double[numLookupValues];
                             if(numLookupValues > 0) {
                                 for(o = 0; o < numLookupValues; o++) {
                                     this.CalPages[(int)additionalCalPoints].CoeffsUsed[(int)o] = reader.ReadDouble();
@@ -558,7 +557,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                             this.CalPages[(int)additionalCalPoints].TempOrderUsed = reader.ReadInt32();
                             numCalPages = reader.ReadUInt32();
                             EnsureAvailable(stream, (ulong)numCalPages * 8);
-                            this.CalPages[(int)additionalCalPoints].TempCoeffsUsed = new double[numCalPages - 1 + 1];
+                            this.CalPages[(int)additionalCalPoints].TempCoeffsUsed = new double[numCalPages];
                             if(numCalPages > 0) {
                                 for(n = 0; n < numCalPages; n++) {
                                     this.CalPages[(int)additionalCalPoints].TempCoeffsUsed[(int)n] = reader.ReadDouble();
