@@ -265,13 +265,13 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     this.ModtranPthThrmlEnabled = (reader.ReadInt32() != 0);
 
                     // The count is unsigned, so a count of 0 adds no responses.
-                    uint numRespones = reader.ReadUInt32();
-                    while(numRespones > 0) {
+                    uint numResponses = reader.ReadUInt32();
+                    while(numResponses > 0) {
                         Response newResponse = new Response();
                         newResponse.Filename = IOUtil.ReadArchiveString(reader);
                         newResponse.Enabled = (reader.ReadInt32() != 0);
                         this.Responses.Add(newResponse);
-                        numRespones--;
+                        numResponses--;
                     }
 
                     uint numCalPages = reader.ReadUInt32();
@@ -371,11 +371,9 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         throw new ApplicationException("Revision 1 files not supported.");
                     }
 
-                    // Despite its name, this variable is the page index for the remaining per-page
-                    // loops.
-                    uint additionalCalPoints;
+                    uint pageIndex;
                     if(this.CalPages.Count > 0) {
-                        for(additionalCalPoints = 0; additionalCalPoints < this.CalPages.Count; additionalCalPoints++) {
+                        for(pageIndex = 0; pageIndex < this.CalPages.Count; pageIndex++) {
                             uint numCalPoints = reader.ReadUInt32();
                             if(numCalPoints > 0) {
                                 while(numCalPoints > 0) {
@@ -394,7 +392,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                     // appended after the enabled points, and the radiance block
                                     // below depends on that order.
                                     newCalPoint.Enabled = false;
-                                    this.CalPages[(int)additionalCalPoints].CalPoints.Add(newCalPoint);
+                                    this.CalPages[(int)pageIndex].CalPoints.Add(newCalPoint);
                                     numCalPoints--;
                                 }
                             }
@@ -482,48 +480,46 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     // only because enabled points come first in the list.
                     uint n;
                     uint o;
+                    uint count;
                     if(this.CalPages.Count > 0) {
-                        for(additionalCalPoints = 0; additionalCalPoints < this.CalPages.Count; additionalCalPoints++) {
-                            if((uint)this.CalPages[(int)additionalCalPoints].CalPoints.Count > 0) {
-                                for(o = 0; o < this.CalPages[(int)additionalCalPoints].CalPoints.Count; o++) {
-                                    if(this.CalPages[(int)additionalCalPoints].CalPoints[(int)o].Enabled) {
-                                        this.CalPages[(int)additionalCalPoints].CalPoints[(int)o].Radiance = reader.ReadDouble();
+                        for(pageIndex = 0; pageIndex < this.CalPages.Count; pageIndex++) {
+                            if((uint)this.CalPages[(int)pageIndex].CalPoints.Count > 0) {
+                                for(o = 0; o < this.CalPages[(int)pageIndex].CalPoints.Count; o++) {
+                                    if(this.CalPages[(int)pageIndex].CalPoints[(int)o].Enabled) {
+                                        this.CalPages[(int)pageIndex].CalPoints[(int)o].Radiance = reader.ReadDouble();
                                     }
                                 }
                             }
 
-                            if((uint)this.CalPages[(int)additionalCalPoints].CalPoints.Count > 0) {
-                                for(o = 0; o < this.CalPages[(int)additionalCalPoints].CalPoints.Count; o++) {
-                                    if(this.CalPages[(int)additionalCalPoints].CalPoints[(int)o].Enabled == false) {
-                                        this.CalPages[(int)additionalCalPoints].CalPoints[(int)o].Radiance = reader.ReadDouble();
+                            if((uint)this.CalPages[(int)pageIndex].CalPoints.Count > 0) {
+                                for(o = 0; o < this.CalPages[(int)pageIndex].CalPoints.Count; o++) {
+                                    if(this.CalPages[(int)pageIndex].CalPoints[(int)o].Enabled == false) {
+                                        this.CalPages[(int)pageIndex].CalPoints[(int)o].Radiance = reader.ReadDouble();
                                     }
                                 }
                             }
 
-                            uint numLookupValues = reader.ReadUInt32();
-                            EnsureAvailable(stream, (ulong)numLookupValues * 8);
-                            this.CalPages[(int)additionalCalPoints].Coefficients = new double[numLookupValues];
+                            uint numCoefficients = reader.ReadUInt32();
+                            EnsureAvailable(stream, (ulong)numCoefficients * 8);
+                            this.CalPages[(int)pageIndex].Coefficients = new double[numCoefficients];
 
-                            if(numLookupValues > 0) {
-                                for(o = 0; o < numLookupValues; o++) {
-                                    this.CalPages[(int)additionalCalPoints].Coefficients[(int)o] = reader.ReadDouble();
+                            if(numCoefficients > 0) {
+                                for(o = 0; o < numCoefficients; o++) {
+                                    this.CalPages[(int)pageIndex].Coefficients[(int)o] = reader.ReadDouble();
                                 }
                             }
-                            this.CalPages[(int)additionalCalPoints].CoefficientsR2 = reader.ReadDouble();
-                            // numCalPages is reused as a plain element count from here on. The
-                            // page count is no longer needed because CalPages.Count drives the
-                            // loops.
-                            numCalPages = reader.ReadUInt32();
+                            this.CalPages[(int)pageIndex].CoefficientsR2 = reader.ReadDouble();
+                            count = reader.ReadUInt32();
                             // Coefficients are single doubles, so n values take n*8 bytes.
-                            EnsureAvailable(stream, (ulong)numCalPages * 8);
-                            this.CalPages[(int)additionalCalPoints].TempCoefficients = new double[numCalPages];
+                            EnsureAvailable(stream, (ulong)count * 8);
+                            this.CalPages[(int)pageIndex].TempCoefficients = new double[count];
 
-                            if(numCalPages > 0) {
-                                for(n = 0; n < numCalPages; n++) {
-                                    this.CalPages[(int)additionalCalPoints].TempCoefficients[(int)n] = reader.ReadDouble();
+                            if(count > 0) {
+                                for(n = 0; n < count; n++) {
+                                    this.CalPages[(int)pageIndex].TempCoefficients[(int)n] = reader.ReadDouble();
                                 }
                             }
-                            this.CalPages[(int)additionalCalPoints].TempCoefficientsR2 = reader.ReadDouble();
+                            this.CalPages[(int)pageIndex].TempCoefficientsR2 = reader.ReadDouble();
                         }
                     }
 
@@ -542,31 +538,31 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     this.FOVValid = reader.ReadBoolean();
 
                     if(this.CalPages.Count > 0) {
-                        for(additionalCalPoints = 0; additionalCalPoints < this.CalPages.Count; additionalCalPoints++) {
-                            this.CalPages[(int)additionalCalPoints].CoeffOverride = reader.ReadBoolean();
-                            this.CalPages[(int)additionalCalPoints].OrderUsed = reader.ReadInt32();
-                            uint numLookupValues = reader.ReadUInt32();
-                            EnsureAvailable(stream, (ulong)numLookupValues * 8);
-                            this.CalPages[(int)additionalCalPoints].CoeffsUsed = new double[numLookupValues];
-                            if(numLookupValues > 0) {
-                                for(o = 0; o < numLookupValues; o++) {
-                                    this.CalPages[(int)additionalCalPoints].CoeffsUsed[(int)o] = reader.ReadDouble();
+                        for(pageIndex = 0; pageIndex < this.CalPages.Count; pageIndex++) {
+                            this.CalPages[(int)pageIndex].CoeffOverride = reader.ReadBoolean();
+                            this.CalPages[(int)pageIndex].OrderUsed = reader.ReadInt32();
+                            uint numCoefficients = reader.ReadUInt32();
+                            EnsureAvailable(stream, (ulong)numCoefficients * 8);
+                            this.CalPages[(int)pageIndex].CoeffsUsed = new double[numCoefficients];
+                            if(numCoefficients > 0) {
+                                for(o = 0; o < numCoefficients; o++) {
+                                    this.CalPages[(int)pageIndex].CoeffsUsed[(int)o] = reader.ReadDouble();
                                 }
                             }
-                            this.CalPages[(int)additionalCalPoints].TempCoeffOverride = reader.ReadBoolean();
-                            this.CalPages[(int)additionalCalPoints].TempOrderUsed = reader.ReadInt32();
-                            numCalPages = reader.ReadUInt32();
-                            EnsureAvailable(stream, (ulong)numCalPages * 8);
-                            this.CalPages[(int)additionalCalPoints].TempCoeffsUsed = new double[numCalPages];
-                            if(numCalPages > 0) {
-                                for(n = 0; n < numCalPages; n++) {
-                                    this.CalPages[(int)additionalCalPoints].TempCoeffsUsed[(int)n] = reader.ReadDouble();
+                            this.CalPages[(int)pageIndex].TempCoeffOverride = reader.ReadBoolean();
+                            this.CalPages[(int)pageIndex].TempOrderUsed = reader.ReadInt32();
+                            count = reader.ReadUInt32();
+                            EnsureAvailable(stream, (ulong)count * 8);
+                            this.CalPages[(int)pageIndex].TempCoeffsUsed = new double[count];
+                            if(count > 0) {
+                                for(n = 0; n < count; n++) {
+                                    this.CalPages[(int)pageIndex].TempCoeffsUsed[(int)n] = reader.ReadDouble();
                                 }
                             }
-                            this.CalPages[(int)additionalCalPoints].TPFact = reader.ReadDouble();
-                            this.CalPages[(int)additionalCalPoints].TPFactValid = reader.ReadBoolean();
-                            this.CalPages[(int)additionalCalPoints].BackgroundType = (BackgroundType)reader.ReadInt32();
-                            this.CalPages[(int)additionalCalPoints].BackgroundValue = reader.ReadDouble();
+                            this.CalPages[(int)pageIndex].TPFact = reader.ReadDouble();
+                            this.CalPages[(int)pageIndex].TPFactValid = reader.ReadBoolean();
+                            this.CalPages[(int)pageIndex].BackgroundType = (BackgroundType)reader.ReadInt32();
+                            this.CalPages[(int)pageIndex].BackgroundValue = reader.ReadDouble();
                             // A per-page UInt32 that is read and discarded. SaveBinary always
                             // writes 0 here.
                             reader.ReadUInt32();
@@ -580,28 +576,28 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     // Tag strings use the IOUtil "Tim" string encoding, not the archive string
                     // encoding used for file names.
                     this.Tags = new List<NameValuePair>();
-                    numCalPages = reader.ReadUInt32();
-                    if(numCalPages > 0) {
-                        while(numCalPages > 0) {
+                    count = reader.ReadUInt32();
+                    if(count > 0) {
+                        while(count > 0) {
                             NameValuePair nvpair = new NameValuePair();
                             nvpair.Name = IOUtil.ReadTimString(reader);
                             nvpair.Value = IOUtil.ReadTimString(reader);
                             this.Tags.Add(nvpair);
-                            numCalPages--;
+                            count--;
                         }
                     }
 
                     if(this.CalPages.Count > 0) {
                         for(p = 0; p < this.CalPages.Count; p++) {
                             this.CalPages[(int)p].Tags = new List<NameValuePair>();
-                            numCalPages = reader.ReadUInt32();
-                            if(numCalPages > 0) {
-                                while(numCalPages > 0) {
+                            count = reader.ReadUInt32();
+                            if(count > 0) {
+                                while(count > 0) {
                                     NameValuePair nvpair = new NameValuePair();
                                     nvpair.Name = IOUtil.ReadTimString(reader);
                                     nvpair.Value = IOUtil.ReadTimString(reader);
                                     this.CalPages[(int)p].Tags.Add(nvpair);
-                                    numCalPages--;
+                                    count--;
                                 }
                             }
                         }
@@ -641,9 +637,9 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
 
                     if(this.CalPages.Count > 0) {
                         for(i = 0; i < this.CalPages.Count; i++) {
-                            numCalPages = reader.ReadUInt32();
-                            if(numCalPages > 0) {
-                                while(numCalPages > 0) {
+                            count = reader.ReadUInt32();
+                            if(count > 0) {
+                                while(count > 0) {
                                     BackgroundFile newBackgroundFile = new BackgroundFile();
                                     newBackgroundFile.XOffset = reader.ReadUInt32();
                                     newBackgroundFile.YOffset = reader.ReadUInt32();
@@ -800,7 +796,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                             throw new ApplicationException("RGB background files not supported.");
                                     }
                                     this.CalPages[(int)i].BackgroundFiles.Add(newBackgroundFile);
-                                    numCalPages--;
+                                    count--;
                                 }
                             }
                         }
