@@ -663,8 +663,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                     // frame of code 3 (UInt16) must declare 320*240*2 = 153600
                                     // bytes. Codes outside 0..11 read no pixel data and leave
                                     // Background null.
-                                    switch(dataType) {
-                                        case 0:
+                                    switch((DataType)dataType) {
+                                        case DataType.Int8:
                                             // The ulong cast makes the size check overflow-free.
                                             // The allocation below still multiplies in uint.
                                             if((ulong)BackgroundHeight * BackgroundWidth != ActualBackgroundSize) {
@@ -681,7 +681,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 1:
+                                        case DataType.UInt8:
                                             if((ulong)BackgroundHeight * BackgroundWidth != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -693,7 +693,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 2:
+                                        case DataType.Int16:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 2 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -705,7 +705,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 3:
+                                        case DataType.UInt16:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 2 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -717,7 +717,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 4:
+                                        case DataType.Int32:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 4 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -729,7 +729,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 5:
+                                        case DataType.UInt32:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 4 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -741,7 +741,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 6:
+                                        case DataType.Int64:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 8 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -753,7 +753,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 7:
+                                        case DataType.UInt64:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 8 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -765,7 +765,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 8:
+                                        case DataType.Flt32:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 4 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -777,7 +777,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 9:
+                                        case DataType.Flt64:
                                             if((ulong)BackgroundHeight * BackgroundWidth * 8 != ActualBackgroundSize) {
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
@@ -789,10 +789,10 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 }
                                             }
                                             break;
-                                        case 10:
+                                        case DataType.RGB24:
                                         // Codes 10 and 11 abort the whole load, even when other
                                         // pages have valid frames.
-                                        case 11:
+                                        case DataType.RGB48:
                                             throw new ApplicationException("RGB background files not supported.");
                                     }
                                     this.CalPages[(int)i].BackgroundFiles.Add(newBackgroundFile);
@@ -1136,22 +1136,22 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                         // We're going to use the byte array instead of the Base64 string to determine how large the file is.
                         Byte[] localArray = Convert.FromBase64String(reader.ReadString());
                         uint dimensions = bgFile.Height * bgFile.Width;
-                        switch(dataType) {
-                            case 0: // Int8
+                        switch((DataType)dataType) {
+                            case DataType.Int8:
                                 if(localArray.Length != dimensions) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToSByte(localArray);
                                 break;
 
-                            case 1: // Byte
+                            case DataType.UInt8:
                                 if(localArray.Length != dimensions) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = localArray;
                                 break;
 
-                            case 2: // Int16
+                            case DataType.Int16:
                                 // The shifts multiply by the element size: << 1 is 2 bytes, << 2
                                 // is 4, << 3 is 8. Example: a 10x10 Int32 frame needs 100 << 2 =
                                 // 400 bytes.
@@ -1161,56 +1161,56 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                 bgFile.Background = ArrayConverter.ToInt16(localArray);
                                 break;
 
-                            case 3: // UInt16
+                            case DataType.UInt16:
                                 if(localArray.Length != (dimensions << 1)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToUInt16(localArray);
                                 break;
 
-                            case 4: // Int32
+                            case DataType.Int32:
                                 if(localArray.Length != (dimensions << 2)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToInt32(localArray);
                                 break;
 
-                            case 5: // UInt32
+                            case DataType.UInt32:
                                 if(localArray.Length != (dimensions << 2)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToUInt32(localArray);
                                 break;
 
-                            case 6: // Int64
+                            case DataType.Int64:
                                 if(localArray.Length != (dimensions << 3)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToInt64(localArray);
                                 break;
 
-                            case 7: // UInt64
+                            case DataType.UInt64:
                                 if(localArray.Length != (dimensions << 3)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToUInt64(localArray);
                                 break;
 
-                            case 8:// Flt32
+                            case DataType.Flt32:
                                 if(localArray.Length != (dimensions << 2)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToSingle(localArray);
                                 break;
 
-                            case 9: // Flt 64
+                            case DataType.Flt64:
                                 if(localArray.Length != (dimensions << 3)) {
                                     throw new ApplicationException("Corrupt background file detected.");
                                 }
                                 bgFile.Background = ArrayConverter.ToDouble(localArray);
                                 break;
-                            case 10:
-                            case 11:
+                            case DataType.RGB24:
+                            case DataType.RGB48:
                                 throw new ApplicationException("RGB background files not supported.");
                             // Unknown type codes keep a null Background, and the frame is still
                             // added to the page.
