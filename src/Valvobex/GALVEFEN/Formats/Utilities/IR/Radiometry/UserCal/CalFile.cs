@@ -671,14 +671,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new SByte[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                // withBlock is a struct copy, but Background is an
-                                                // array reference, so SetValue fills the same array
-                                                // that newBackgroundFile holds.
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadSByte(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadSByte(), o);
                                             }
                                             break;
                                         case DataType.UInt8:
@@ -686,11 +680,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new byte[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadByte(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadByte(), o);
                                             }
                                             break;
                                         case DataType.Int16:
@@ -698,11 +689,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new short[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadInt16(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadInt16(), o);
                                             }
                                             break;
                                         case DataType.UInt16:
@@ -710,11 +698,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new UInt16[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadUInt16(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadUInt16(), o);
                                             }
                                             break;
                                         case DataType.Int32:
@@ -722,11 +707,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new int[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadInt32(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadInt32(), o);
                                             }
                                             break;
                                         case DataType.UInt32:
@@ -734,11 +716,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new UInt32[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadUInt32(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadUInt32(), o);
                                             }
                                             break;
                                         case DataType.Int64:
@@ -746,11 +725,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new Int64[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadInt64(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadInt64(), o);
                                             }
                                             break;
                                         case DataType.UInt64:
@@ -758,11 +734,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new UInt64[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadUInt64(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadUInt64(), o);
                                             }
                                             break;
                                         case DataType.Flt32:
@@ -770,11 +743,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new Single[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadSingle(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadSingle(), o);
                                             }
                                             break;
                                         case DataType.Flt64:
@@ -782,11 +752,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                                 throw new ApplicationException("Corrupt background file detected.");
                                             }
                                             newBackgroundFile.Background = new double[(int)(BackgroundHeight * BackgroundWidth)];
-                                            {
-                                                var withBlock = newBackgroundFile;
-                                                for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
-                                                    withBlock.Background.SetValue(reader.ReadDouble(), o);
-                                                }
+                                            for(o = 0; o < BackgroundHeight * BackgroundWidth; o++) {
+                                                newBackgroundFile.Background.SetValue(reader.ReadDouble(), o);
                                             }
                                             break;
                                         case DataType.RGB24:
