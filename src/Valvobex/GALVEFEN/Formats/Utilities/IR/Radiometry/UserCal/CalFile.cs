@@ -1250,22 +1250,14 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             int additionalResponseDataArrayLength;
             int bkgFileIdx;
             int calPointIndex;
-            int calPointOffset;
             int calPointCount;
-            int calPointIndex_3;
-            int calPointIndex_4;
-            int calPointIndex_B;
-            int calPointIndex_C;
             int curCalPageIndex;
             int modtranLengthFromPthThrml;
             int modtranLengthFromTotTrans;
             int additionalCalPointCount;
             int additionalResponseIndex;
             int spectralResponseDataArrayLen;
-            int tagIdx_C;
-            int tagIdx_D;
-            int tagIdx_E;
-            int tagIdx_F;
+            int tagIdx;
             int curResponseIndex;
             int respCount;
             byte[] backgroundBuffer = null;
@@ -1314,13 +1306,13 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                     // Write # of cal points to stream
                     calPointCount = 0;
                     if(0 < this.CalPages[(int)curCalPageIndex].CalPoints.Count) {
-                        calPointIndex_C = 0;
+                        calPointIndex = 0;
                         do {
-                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_C].Enabled)) {
+                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Enabled)) {
                                 calPointCount = calPointCount + 1;
                             }
-                            calPointIndex_C = calPointIndex_C + 1;
-                        } while(calPointIndex_C < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
+                            calPointIndex = calPointIndex + 1;
+                        } while(calPointIndex < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
                     }
 
                     // Only enabled points go in this first block. Disabled points are written
@@ -1371,16 +1363,16 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 curCalPageIndex = 0;
                 do {
                     if(0 < this.CalPages[(int)curCalPageIndex].CalPoints.Count) {
-                        calPointIndex_B = 0;
+                        calPointIndex = 0;
                         do {
-                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_B].Enabled)) {
-                                writer.Write((uint)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_B].ReflectedRadianceType));
-                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_B].ReflectedEmissivity));
-                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_B].ReflectedTemperature));
-                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_B].ReflectedRadiance));
+                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Enabled)) {
+                                writer.Write((uint)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedRadianceType));
+                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedEmissivity));
+                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedTemperature));
+                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedRadiance));
                             }
-                            calPointIndex_B = calPointIndex_B + 1;
-                        } while(calPointIndex_B < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
+                            calPointIndex = calPointIndex + 1;
+                        } while(calPointIndex < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
                     }
                     curCalPageIndex = curCalPageIndex + 1;
                 } while(curCalPageIndex < this.CalPages.Count);
@@ -1390,35 +1382,35 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 curCalPageIndex = 0;
                 do {
                     additionalCalPointCount = 0;
-                    calPointOffset = 0;
+                    calPointIndex = 0;
                     if(0 < this.CalPages[(int)curCalPageIndex].CalPoints.Count) {
                         do {
-                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointOffset].Enabled == false)) {
+                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Enabled == false)) {
                                 additionalCalPointCount = additionalCalPointCount + 1;
                             }
-                            calPointOffset = calPointOffset + 1;
-                        } while(calPointOffset < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
+                            calPointIndex = calPointIndex + 1;
+                        } while(calPointIndex < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
                     }
                     // Disabled points are written in their own block. On reload they are appended
                     // after the enabled points with Enabled set to false.
                     writer.Write((uint)additionalCalPointCount);
                     if(0 < this.CalPages[(int)curCalPageIndex].CalPoints.Count) {
-                        calPointIndex_4 = 0;
+                        calPointIndex = 0;
                         do {
-                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].Enabled) == false) {
-                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].Temperature);
-                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].Emissivity);
-                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].Area);
-                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].Distance);
-                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].Measurement);
+                            if((Boolean)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Enabled) == false) {
+                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Temperature);
+                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Emissivity);
+                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Area);
+                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Distance);
+                                writer.Write(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Measurement);
                                 writer.Write(true);
-                                writer.Write((uint)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].ReflectedRadianceType));
-                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].ReflectedEmissivity));
-                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].ReflectedTemperature));
-                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_4].ReflectedRadiance));
+                                writer.Write((uint)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedRadianceType));
+                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedEmissivity));
+                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedTemperature));
+                                writer.Write((double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].ReflectedRadiance));
                             }
-                            calPointIndex_4 = calPointIndex_4 + 1;
-                        } while(calPointIndex_4 < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
+                            calPointIndex = calPointIndex + 1;
+                        } while(calPointIndex < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
                     }
                     curCalPageIndex = curCalPageIndex + 1;
                 } while(curCalPageIndex < this.CalPages.Count);
@@ -1471,22 +1463,22 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 curCalPageIndex = 0;
                 do {
                     if(this.CalPages[(int)curCalPageIndex].CalPoints.Count > 0) {
-                        calPointIndex_3 = 0;
+                        calPointIndex = 0;
                         do {
-                            if(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_3].Enabled) {
-                                writer.Write((Double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_3].Radiance));
+                            if(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Enabled) {
+                                writer.Write((Double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Radiance));
                             }
-                            calPointIndex_3 = calPointIndex_3 + 1;
-                        } while(calPointIndex_3 < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
+                            calPointIndex = calPointIndex + 1;
+                        } while(calPointIndex < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
                     }
                     if(this.CalPages[(int)curCalPageIndex].CalPoints.Count > 0) {
-                        calPointIndex_C = 0;
+                        calPointIndex = 0;
                         do {
-                            if(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_C].Enabled == false) {
-                                writer.Write((Double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex_C].Radiance));
+                            if(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Enabled == false) {
+                                writer.Write((Double)(this.CalPages[(int)curCalPageIndex].CalPoints[(int)calPointIndex].Radiance));
                             }
-                            calPointIndex_C = calPointIndex_C + 1;
-                        } while(calPointIndex_C < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
+                            calPointIndex = calPointIndex + 1;
+                        } while(calPointIndex < this.CalPages[(int)curCalPageIndex].CalPoints.Count);
                     }
                     writer.Write((UInt32)(this.CalPages[(int)curCalPageIndex].Coefficients.Length));
                     writer.Write(ArrayConverter.GetBytes(this.CalPages[(int)curCalPageIndex].Coefficients));
@@ -1530,44 +1522,44 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
 
             // Revision 4
             writer.Write((uint)this.Tags.Count);
-            tagIdx_C = 0;
+            tagIdx = 0;
             if(0 < this.Tags.Count) {
                 do {
-                    IOUtil.WriteTimString(writer, this.Tags[(int)tagIdx_C].Name);
-                    IOUtil.WriteTimString(writer, this.Tags[(int)tagIdx_C].Value);
-                    tagIdx_C = tagIdx_C + 1;
-                } while(tagIdx_C < this.Tags.Count);
+                    IOUtil.WriteTimString(writer, this.Tags[(int)tagIdx].Name);
+                    IOUtil.WriteTimString(writer, this.Tags[(int)tagIdx].Value);
+                    tagIdx = tagIdx + 1;
+                } while(tagIdx < this.Tags.Count);
             }
             if(0 < this.CalPages.Count) {
-                tagIdx_D = 0;
+                curCalPageIndex = 0;
                 do {
-                    writer.Write((uint)this.CalPages[(int)tagIdx_D].Tags.Count);
-                    if(0 < this.CalPages[(int)tagIdx_D].Tags.Count) {
-                        tagIdx_E = 0;
+                    writer.Write((uint)this.CalPages[(int)curCalPageIndex].Tags.Count);
+                    if(0 < this.CalPages[(int)curCalPageIndex].Tags.Count) {
+                        tagIdx = 0;
                         do {
-                            IOUtil.WriteTimString(writer, this.CalPages[(int)tagIdx_D].Tags[(int)tagIdx_E].Name);
-                            IOUtil.WriteTimString(writer, (this.CalPages[(int)tagIdx_D].Tags[(int)tagIdx_E].Value));
-                            tagIdx_E = tagIdx_E + 1;
-                        } while(tagIdx_E < this.CalPages[(int)tagIdx_D].Tags.Count);
+                            IOUtil.WriteTimString(writer, this.CalPages[(int)curCalPageIndex].Tags[(int)tagIdx].Name);
+                            IOUtil.WriteTimString(writer, (this.CalPages[(int)curCalPageIndex].Tags[(int)tagIdx].Value));
+                            tagIdx = tagIdx + 1;
+                        } while(tagIdx < this.CalPages[(int)curCalPageIndex].Tags.Count);
                     }
-                    tagIdx_D = tagIdx_D + 1;
-                } while(tagIdx_D < this.CalPages.Count);
+                    curCalPageIndex = curCalPageIndex + 1;
+                } while(curCalPageIndex < this.CalPages.Count);
             }
 
             // Revisions 5 - 8
             writer.Write((Int32)8); // Indicates minor update for properties
             if(0 < this.CalPages.Count) {
-                tagIdx_F = 0;
+                curCalPageIndex = 0;
                 do {
-                    writer.Write((Boolean)(this.CalPages[(int)tagIdx_F].AutoRange));
-                    writer.Write((Double)(this.CalPages[(int)tagIdx_F].RangeMinCounts));
-                    writer.Write((Double)(this.CalPages[(int)tagIdx_F].RangeMaxCounts));
-                    writer.Write((Double)(this.CalPages[(int)tagIdx_F].RangeMinRadiance));
-                    writer.Write((Double)(this.CalPages[(int)tagIdx_F].RangeMaxRadiance));
-                    writer.Write((Double)(this.CalPages[(int)tagIdx_F].RangeMinTemperature));
-                    writer.Write((Double)(this.CalPages[(int)tagIdx_F].RangeMaxTemperature));
-                    tagIdx_F = tagIdx_F + 1;
-                } while(tagIdx_F < this.CalPages.Count);
+                    writer.Write((Boolean)(this.CalPages[(int)curCalPageIndex].AutoRange));
+                    writer.Write((Double)(this.CalPages[(int)curCalPageIndex].RangeMinCounts));
+                    writer.Write((Double)(this.CalPages[(int)curCalPageIndex].RangeMaxCounts));
+                    writer.Write((Double)(this.CalPages[(int)curCalPageIndex].RangeMinRadiance));
+                    writer.Write((Double)(this.CalPages[(int)curCalPageIndex].RangeMaxRadiance));
+                    writer.Write((Double)(this.CalPages[(int)curCalPageIndex].RangeMinTemperature));
+                    writer.Write((Double)(this.CalPages[(int)curCalPageIndex].RangeMaxTemperature));
+                    curCalPageIndex = curCalPageIndex + 1;
+                } while(curCalPageIndex < this.CalPages.Count);
             }
             if(0 < this.CalPages.Count) {
                 bkgFileIdx = 0;
