@@ -1248,7 +1248,6 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
         /// </summary>
         private void SaveBinary(Stream stream) {
             int additionalResponseDataArrayLength;
-            int bkgFileIdx;
             int calPointIndex;
             int calPointCount;
             int curCalPageIndex;
@@ -1259,7 +1258,7 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             int spectralResponseDataArrayLen;
             int tagIdx;
             int curResponseIndex;
-            int respCount;
+            int bkgFileIdx;
             byte[] backgroundBuffer = null;
             int backgroundBufferLen;
             int byteAdj;
@@ -1562,61 +1561,60 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                 } while(curCalPageIndex < this.CalPages.Count);
             }
             if(0 < this.CalPages.Count) {
-                bkgFileIdx = 0;
+                curCalPageIndex = 0;
                 do {
-                    respCount = this.CalPages[(int)bkgFileIdx].BackgroundFiles.Count;
-                    writer.Write((UInt32)respCount);
-                    if(0 < respCount) {
-                        respCount = 0;
+                    writer.Write((UInt32)this.CalPages[(int)curCalPageIndex].BackgroundFiles.Count);
+                    if(0 < this.CalPages[(int)curCalPageIndex].BackgroundFiles.Count) {
+                        bkgFileIdx = 0;
                         do {
-                            writer.Write((UInt32)(this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].XOffset));
-                            writer.Write((UInt32)(this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].YOffset));
-                            writer.Write((UInt32)(this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Width));
-                            writer.Write((UInt32)(this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Height));
-                            writer.Write((Byte)(this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].DataType));
+                            writer.Write((UInt32)(this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].XOffset));
+                            writer.Write((UInt32)(this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].YOffset));
+                            writer.Write((UInt32)(this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Width));
+                            writer.Write((UInt32)(this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Height));
+                            writer.Write((Byte)(this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].DataType));
                             // A reserved UInt32 that the reader skips. The real byte count follows
                             // the pixel data conversion.
                             writer.Write((UInt32)0);
 
-                            switch(this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].DataType) {
+                            switch(this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].DataType) {
                                 case DataType.Int8:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as sbyte[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as sbyte[]);
                                     byteAdj = 1;
                                     break;
                                 case DataType.UInt8:
-                                    backgroundBuffer = CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as byte[];
+                                    backgroundBuffer = CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as byte[];
                                     byteAdj = 1;
                                     break;
                                 case DataType.Int16:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as short[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as short[]);
                                     byteAdj = 2;
                                     break;
                                 case DataType.UInt16:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as UInt16[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as UInt16[]);
                                     byteAdj = 2;
                                     break;
                                 case DataType.Int32:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as int[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as int[]);
                                     byteAdj = 4;
                                     break;
                                 case DataType.UInt32:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as UInt32[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as UInt32[]);
                                     byteAdj = 4;
                                     break;
                                 case DataType.Int64:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as Int64[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as Int64[]);
                                     byteAdj = 8;
                                     break;
                                 case DataType.UInt64:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as UInt64[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as UInt64[]);
                                     byteAdj = 8;
                                     break;
                                 case DataType.Flt32:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as Single[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as Single[]);
                                     byteAdj = 4;
                                     break;
                                 case DataType.Flt64:
-                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Background as Double[]);
+                                    backgroundBuffer = ArrayConverter.GetBytes(CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Background as Double[]);
                                     byteAdj = 8;
                                     break;
                                 default:
@@ -1628,19 +1626,19 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                             // The converted byte length must equal width*height*element size,
                             // because Load rejects frames that fail this check.
                             if(backgroundBufferLen !=
-                                  this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Height *
-                                  this.CalPages[(int)bkgFileIdx].BackgroundFiles[(int)respCount].Width *
+                                  this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Height *
+                                  this.CalPages[(int)curCalPageIndex].BackgroundFiles[(int)bkgFileIdx].Width *
                                   byteAdj) {
                                 throw new ApplicationException("File Corrupt: Background file size mismatch.");
                             }
                             writer.Write((UInt32)backgroundBufferLen);
                             writer.Write(backgroundBuffer);
-                            respCount = respCount + 1;
-                        } while(respCount < this.CalPages[(int)bkgFileIdx].BackgroundFiles.Count);
+                            bkgFileIdx = bkgFileIdx + 1;
+                        } while(bkgFileIdx < this.CalPages[(int)curCalPageIndex].BackgroundFiles.Count);
                     }
 
-                    bkgFileIdx = bkgFileIdx + 1;
-                } while(bkgFileIdx < this.CalPages.Count);
+                    curCalPageIndex = curCalPageIndex + 1;
+                } while(curCalPageIndex < this.CalPages.Count);
             }
         }
 
