@@ -1651,18 +1651,18 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
             XmlWriter writer;
             XmlWriterSettings settings = new XmlWriterSettings();
             int tagsIdx;
-            int resIndex; //Index
+            int resIndex;
             int calIterIdx;
-            int calPagesIndex;// As Integer
-            int rI;// As Integer
-            int tagsIterator;// As Integer
-            byte[] bgData;//As Byte[]
-            string txt_coeffs;// As String
-            string txt_tempCoeffs;// As String
-            string txt_cal;// As String
-            string txt_back;// As String
-            string txt_data;// As String
-            string txt_lookup;// As String
+            int calPagesIndex;
+            int bkgFileIdx;
+            int tagsIterator;
+            byte[] bgData;
+            string txt_coeffs;
+            string txt_tempCoeffs;
+            string txt_cal;
+            string txt_back;
+            string txt_data;
+            string txt_lookup;
 
             settings.Indent = true;
 
@@ -1811,48 +1811,48 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                             writer.WriteStartElement("backgroundFiles");
 
 
-                            rI = 0;
+                            bkgFileIdx = 0;
                             if(0 < CalPages[(int)calPagesIndex].BackgroundFiles.Count) {
                                 do {
                                     writer.WriteStartElement("backgroundFile");
-                                    writer.WriteAttributeString("xOffset", CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].XOffset.ToString(CultureInfo.InvariantCulture));
-                                    writer.WriteAttributeString("yOffset", CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].YOffset.ToString(CultureInfo.InvariantCulture));
-                                    writer.WriteAttributeString("width", CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Width.ToString(CultureInfo.InvariantCulture));
-                                    writer.WriteAttributeString("height", CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Height.ToString(CultureInfo.InvariantCulture));
-                                    writer.WriteAttributeString("type", ((Byte)CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].DataType).ToString(CultureInfo.InvariantCulture));
+                                    writer.WriteAttributeString("xOffset", CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].XOffset.ToString(CultureInfo.InvariantCulture));
+                                    writer.WriteAttributeString("yOffset", CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].YOffset.ToString(CultureInfo.InvariantCulture));
+                                    writer.WriteAttributeString("width", CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Width.ToString(CultureInfo.InvariantCulture));
+                                    writer.WriteAttributeString("height", CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Height.ToString(CultureInfo.InvariantCulture));
+                                    writer.WriteAttributeString("type", ((Byte)CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].DataType).ToString(CultureInfo.InvariantCulture));
 
                                     bgData = null;
 
-                                    switch(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].DataType) {
+                                    switch(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].DataType) {
                                         case DataType.Int8:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as sbyte[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as sbyte[]);
                                             break;
                                         case DataType.UInt8:
-                                            bgData = CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as byte[];
+                                            bgData = CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as byte[];
                                             break;
                                         case DataType.Int16:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as short[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as short[]);
                                             break;
                                         case DataType.UInt16:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as UInt16[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as UInt16[]);
                                             break;
                                         case DataType.Int32:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as int[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as int[]);
                                             break;
                                         case DataType.UInt32:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as UInt32[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as UInt32[]);
                                             break;
                                         case DataType.Int64:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as Int64[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as Int64[]);
                                             break;
                                         case DataType.UInt64:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as UInt64[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as UInt64[]);
                                             break;
                                         case DataType.Flt32:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as Single[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as Single[]);
                                             break;
                                         case DataType.Flt64:
-                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)rI].Background as Double[]);
+                                            bgData = ArrayConverter.GetBytes(CalPages[(int)calPagesIndex].BackgroundFiles[(int)bkgFileIdx].Background as Double[]);
                                             break;
                                     }
 
@@ -1863,8 +1863,8 @@ namespace Valvobex.GALVEFEN.Formats.Utilities.IR.Radiometry.UserCal
                                     }
 
                                     writer.WriteEndElement();
-                                    rI = (int)(rI + 1);
-                                } while(rI < CalPages[(int)calPagesIndex].BackgroundFiles.Count);
+                                    bkgFileIdx = bkgFileIdx + 1;
+                                } while(bkgFileIdx < CalPages[(int)calPagesIndex].BackgroundFiles.Count);
                             }
                             writer.WriteEndElement();
                         }
